@@ -1,0 +1,43 @@
+namespace UnderFTP.Core.Models;
+
+public static class ProtocolKindExtensions
+{
+    public static string DisplayName(this ProtocolKind protocol) =>
+        protocol switch
+        {
+            ProtocolKind.Ftp => "FTP",
+            ProtocolKind.FtpsExplicit => "FTPS (explicit)",
+            ProtocolKind.FtpsImplicit => "FTPS (implicit)",
+            ProtocolKind.Sftp => "SFTP",
+            _ => protocol.ToString()
+        };
+
+    public static string ShortName(this ProtocolKind protocol) =>
+        protocol switch
+        {
+            ProtocolKind.Ftp => "FTP",
+            ProtocolKind.FtpsExplicit => "FTPS",
+            ProtocolKind.FtpsImplicit => "FTPS",
+            ProtocolKind.Sftp => "SFTP",
+            _ => protocol.ToString()
+        };
+
+    /// <summary>
+    /// Unknown protocols fall back to 21, the plain FTP port.
+    /// </summary>
+    public static int DefaultPort(this ProtocolKind protocol) =>
+        protocol switch
+        {
+            ProtocolKind.Ftp => 21,
+            ProtocolKind.FtpsExplicit => 21,
+            ProtocolKind.FtpsImplicit => 990,
+            ProtocolKind.Sftp => 22,
+            _ => 21
+        };
+
+    /// <summary>
+    /// Every protocol except plain FTP counts as secure, including any value added to the enum
+    /// later.
+    /// </summary>
+    public static bool IsSecure(this ProtocolKind protocol) => protocol != ProtocolKind.Ftp;
+}

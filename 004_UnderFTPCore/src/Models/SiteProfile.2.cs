@@ -1,0 +1,18 @@
+namespace UnderFTP.Core.Models;
+
+/// <summary>
+/// Transport used for a site; the two FTPS kinds differ in when TLS starts.
+/// </summary>
+public enum ProtocolKind
+{
+    Ftp,
+    FtpsExplicit,
+    FtpsImplicit,
+    Sftp
+}
+
+public enum AuthenticationMethod
+{
+    Password,
+    PrivateKey
+}
