@@ -9,6 +9,7 @@ public static class ProtocolKindExtensions
             ProtocolKind.FtpsExplicit => "FTPS (explicit)",
             ProtocolKind.FtpsImplicit => "FTPS (implicit)",
             ProtocolKind.Sftp => "SFTP",
+            ProtocolKind.Scp => "SCP",
             _ => protocol.ToString()
         };
 
@@ -19,6 +20,7 @@ public static class ProtocolKindExtensions
             ProtocolKind.FtpsExplicit => "FTPS",
             ProtocolKind.FtpsImplicit => "FTPS",
             ProtocolKind.Sftp => "SFTP",
+            ProtocolKind.Scp => "SCP",
             _ => protocol.ToString()
         };
 
@@ -32,6 +34,7 @@ public static class ProtocolKindExtensions
             ProtocolKind.FtpsExplicit => 21,
             ProtocolKind.FtpsImplicit => 990,
             ProtocolKind.Sftp => 22,
+            ProtocolKind.Scp => 22,
             _ => 21
         };
 

@@ -8,7 +8,8 @@ public enum ProtocolKind
     Ftp,
     FtpsExplicit,
     FtpsImplicit,
-    Sftp
+    Sftp,
+    Scp
 }
 
 public enum AuthenticationMethod

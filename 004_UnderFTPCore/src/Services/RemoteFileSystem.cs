@@ -40,3 +40,7 @@ public sealed class RemoteCopyPlan
 
     public int DirectoryCount => Items.Count(item => item.IsDirectory);
 }
+
+public sealed record RemoteCopyProgress(int CompletedItems, int TotalItems, long CompletedBytes, long TotalBytes, string CurrentPath);
+
+public sealed record RemoteCopyResult(int Completed, int DirectoriesCreated, int Skipped, long BytesCopied, IReadOnlyList<string> Warnings);

@@ -8,7 +8,7 @@ public static class TransferPlanDefaults
     {
         foreach (var item in plan)
         {
-            if (item.Conflict == ConflictPolicy.AskEachTime && !settings.ConfirmOverwrite)
+            if (item.Conflict == ConflictPolicy.Ask && !settings.ConfirmOverwrite)
             {
                 item.Conflict = ConflictPolicy.Overwrite;
             }
