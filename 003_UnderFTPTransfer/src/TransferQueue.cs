@@ -145,7 +145,7 @@ public sealed class TransferQueue : IAsyncDisposable
             {
                 if (item.MaxRetries <= 0) item.MaxRetries = settings.MaxRetries;
                 if (item.Verification == TransferVerification.None && settings.VerifyTransfers)
-                    item.Verification = settings.VerifyWithChecksum ? TransferVerification.Checksum : TransferVerification.Size;
+                    item.Verification = settings.VerifyWithChecksum ? TransferVerification.Checksum : TransferVerification.SizeOnly;
                 item.UseTempFile = item.UseTempFile && settings.UseTempUploads;
                 item.State = TransferState.Queued;
                 item.Error = null;
@@ -835,7 +835,9 @@ public sealed class TransferQueue : IAsyncDisposable
     private async Task ExecuteAttemptAsync(TransferItem item, CancellationToken token)
     {
         var settings = Settings;
-        var site = await _sites.GetAsync(item.SiteId, token).ConfigureAwait(false)
+        // A server-to-server item's own connection is its destination; the source is opened below.
+        var siteId = item.Direction == TransferDirection.ServerToServer ? item.DestinationSiteId!.Value : item.SiteId;
+        var site = await _sites.GetAsync(siteId, token).ConfigureAwait(false)
             ?? throw new InvalidOperationException("The saved site for this transfer no longer exists.");
         var fileSystem = _factory.Create(site);
         try
@@ -911,7 +913,7 @@ public sealed class TransferQueue : IAsyncDisposable
             if (existingLength > localLength) { await TryDeleteFileAsync(fileSystem, uploadPath, token).ConfigureAwait(false); existingLength = 0; }
             offset = Math.Min(existingLength, localLength);
         }
-        else if (item.Conflict == ConflictPolicy.AppendMissingBytes || (item.Transferred > 0 && existingLength == item.Transferred))
+        else if (item.Conflict == ConflictPolicy.Resume || (item.Transferred > 0 && existingLength == item.Transferred))
         {
             offset = existingLength > localLength ? 0 : existingLength;
         }
@@ -987,7 +989,7 @@ public sealed class TransferQueue : IAsyncDisposable
         item.LocalPath = targetPath;
 
         var offset = 0L;
-        if (item.Conflict == ConflictPolicy.AppendMissingBytes || item.Transferred > 0)
+        if (item.Conflict == ConflictPolicy.Resume || item.Transferred > 0)
         {
             var currentExists = File.Exists(targetPath);
             var currentLength = currentExists ? new FileInfo(targetPath).Length : 0L;
@@ -1025,26 +1027,24 @@ public sealed class TransferQueue : IAsyncDisposable
         AppSettings settings,
         CancellationToken token)
     {
-        // The source site id must be set for this direction. A null value throws
-        // InvalidOperationException, which is not fatal, so it goes through the normal retries.
-        var source = await _sites.GetAsync(item.SourceSiteId!.Value, token).ConfigureAwait(false)
+        var source = await _sites.GetAsync(item.SiteId, token).ConfigureAwait(false)
             ?? throw new InvalidOperationException("The source site for this server-to-server transfer no longer exists.");
         var sourceFileSystem = _factory.Create(source);
         try
         {
             await sourceFileSystem.ConnectAsync(token).ConfigureAwait(false);
-            var sourcePath = RemotePath.Normalize(item.SourceRemotePath ?? string.Empty);
+            var sourcePath = RemotePath.Normalize(item.RemotePath);
             var entry = await sourceFileSystem.GetEntryAsync(sourcePath, token).ConfigureAwait(false)
                 ?? throw new FileNotFoundException("The remote source file no longer exists.", sourcePath);
             if (entry.IsDirectory) throw new IOException($"'{sourcePath}' is a remote directory, not a file.");
             item.Size = entry.Size;
 
-            var target = RemotePath.Normalize(item.RemotePath);
+            var target = RemotePath.Normalize(item.DestinationPath ?? string.Empty);
             var destinationEntry = await TryGetEntryAsync(destination, target, token).ConfigureAwait(false);
             var facts = new ConflictFacts
             {
                 DestinationPath = target,
-                SourcePath = $"{item.SourceSiteName}:{sourcePath}",
+                SourcePath = $"{item.SiteName}:{sourcePath}",
                 DestinationExists = destinationEntry is not null,
                 SourceSize = entry.Size,
                 DestinationSize = destinationEntry?.Size ?? 0,
@@ -1060,10 +1060,10 @@ public sealed class TransferQueue : IAsyncDisposable
                 return;
             }
             target = resolution.Path;
-            item.RemotePath = target;
+            item.DestinationPath = target;
 
-            // If the destination cannot pull directly from the source, the file is relayed through a local copy.
-            if (destination is not IFxpSourceFileSystem fxp || !await fxp.SupportsSourceAsync(sourceFileSystem, token).ConfigureAwait(false))
+            // If the source cannot send directly to the destination, the file is relayed through a local copy.
+            if (!settings.AllowDirectFxp || sourceFileSystem is not IFxpSourceFileSystem fxp || !fxp.CanFxpTo(destination))
             {
                 await RelayServerToServerAsync(item, sourceFileSystem, sourcePath, destination, target, settings, token).ConfigureAwait(false);
                 return;
@@ -1077,7 +1077,7 @@ public sealed class TransferQueue : IAsyncDisposable
                 await TryDeleteFileAsync(destination, target, token).ConfigureAwait(false);
                 destinationExisting = 0;
             }
-            var destinationOffset = item.Conflict == ConflictPolicy.AppendMissingBytes || item.Transferred > 0
+            var destinationOffset = item.Conflict == ConflictPolicy.Resume || item.Transferred > 0
                 ? Math.Min(destinationExisting, item.Size)
                 : 0L;
             if (item.Size > 0 && destinationOffset >= item.Size)
@@ -1094,8 +1094,7 @@ public sealed class TransferQueue : IAsyncDisposable
             item.SourceTransferred = item.Size;
             item.LastProgressUtc = DateTime.UtcNow;
             ItemUpdated?.Invoke(this, item);
-            await fxp.UploadFromSourceAsync(sourceFileSystem, sourcePath, target, destinationOffset,
-                    new DelegateProgress(total => OnSourceProgress(item, total, _globalLimiter, token)),
+            await fxp.TransferFileFxpAsync(sourcePath, destination, target, destinationOffset, true,
                     new DelegateProgress(total => OnProgress(item, total, LimiterFor(item), token)),
                     token)
                 .ConfigureAwait(false);
@@ -1162,7 +1161,7 @@ public sealed class TransferQueue : IAsyncDisposable
             await TryDeleteFileAsync(destination, relayUploadPath, token).ConfigureAwait(false);
             uploadExisting = 0;
         }
-        var offset = useTemp || item.Conflict == ConflictPolicy.AppendMissingBytes || item.Transferred > 0
+        var offset = useTemp || item.Conflict == ConflictPolicy.Resume || item.Transferred > 0
             ? Math.Min(uploadExisting, item.Size)
             : 0L;
         if (item.Size > 0 && offset >= item.Size)
@@ -1371,7 +1370,7 @@ public sealed class TransferQueue : IAsyncDisposable
     {
         if (item.Verification != TransferVerification.None) return item.Verification;
         if (!settings.VerifyTransfers) return TransferVerification.None;
-        return settings.VerifyWithChecksum ? TransferVerification.Checksum : TransferVerification.Size;
+        return settings.VerifyWithChecksum ? TransferVerification.Checksum : TransferVerification.SizeOnly;
     }
 
     /// <summary>
@@ -1508,7 +1507,7 @@ public sealed class TransferQueue : IAsyncDisposable
                     TransferVerification.Checksum => item.ActualChecksum is null
                         ? "size (checksum unavailable)"
                         : "checksum:" + item.ChecksumAlgorithm.ShortName(),
-                    TransferVerification.Size => "size",
+                    TransferVerification.SizeOnly => "size",
                     _ => "none"
                 },
                 Checksum = item.ActualChecksum,

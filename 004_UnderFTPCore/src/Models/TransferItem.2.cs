@@ -11,7 +11,8 @@ public enum TransferState
     Completed,
     Failed,
     Canceled,
-    Skipped
+    Skipped,
+    Retrying
 }
 
 public enum TransferDirection
