@@ -105,7 +105,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         // ProtocolKind values other than the two FTPS kinds, including plain FTP, run without TLS.
         var encryption = _site.Protocol switch
         {
-            ProtocolKind.Ftps => FtpEncryptionMode.Explicit,
+            ProtocolKind.FtpsExplicit => FtpEncryptionMode.Explicit,
             ProtocolKind.FtpsImplicit => FtpEncryptionMode.Implicit,
             _ => FtpEncryptionMode.None,
         };
@@ -472,7 +472,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
     {
         var client = EnsureConnected();
         var normalized = RemotePath.Normalize(path);
-        var name = RemotePath.Name(normalized);
+        var name = RemotePath.FileName(normalized);
         // The folder test decides the kind; a path that is neither file nor folder is reported as
         // a file and its size comes from the GetFileSize call.
         var isDirectory = await client.DirectoryExists(normalized, cancellationToken).ConfigureAwait(false);
@@ -863,8 +863,8 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             FtpPort = _site.Port,
             FtpCredentials = new System.Net.NetworkCredential(username, password),
         };
-        // Every proxy kind other than HTTP goes through the SOCKS5 client.
-        AsyncFtpClient client = _proxy.Kind != ProxyKind.Http
+        // Every proxy kind other than HTTP CONNECT goes through the SOCKS5 client.
+        AsyncFtpClient client = _proxy.Kind != ProxyKind.HttpConnect
             ? new FluentFTP.Proxy.AsyncProxy.AsyncFtpClientSocks5Proxy(profile)
             : new FluentFTP.Proxy.AsyncProxy.AsyncFtpClientHttp11Proxy(profile);
         // Host, port, credentials and configuration are also set on the proxy client itself, so it

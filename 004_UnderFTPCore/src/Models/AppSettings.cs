@@ -75,6 +75,19 @@ public sealed class AppSettings
     /// <summary>Directory for relay staging and temporary downloads. Empty uses the user temp location.</summary>
     public string TempDirectory { get; set; } = string.Empty;
 
+    /// <summary>Proxy for sites that set none of their own.</summary>
+    public ProxyKind DefaultProxyKind { get; set; }
+
+    public string ProxyHost { get; set; } = string.Empty;
+
+    public int ProxyPort { get; set; } = 1080;
+
+    public string ProxyUsername { get; set; } = string.Empty;
+
+    public string? ProtectedProxyPassword { get; set; }
+
+    public bool CheckForUpdatesOnStartup { get; set; }
+
     /// <summary>
     /// MemberwiseClone copies every field shallowly; all members are value types or immutable
     /// strings, so a clone can be edited without touching the original.

@@ -43,4 +43,7 @@ public static class ProtocolKindExtensions
     /// later.
     /// </summary>
     public static bool IsSecure(this ProtocolKind protocol) => protocol != ProtocolKind.Ftp;
+
+    /// <summary>SFTP and SCP run over SSH and so offer key logins and a terminal.</summary>
+    public static bool UsesSsh(this ProtocolKind protocol) => protocol is ProtocolKind.Sftp or ProtocolKind.Scp;
 }

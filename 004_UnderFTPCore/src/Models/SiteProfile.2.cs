@@ -15,5 +15,7 @@ public enum ProtocolKind
 public enum AuthenticationMethod
 {
     Password,
-    PrivateKey
+    PrivateKey,
+    KeyboardInteractive,
+    Agent
 }

@@ -74,6 +74,22 @@ public sealed class SiteProfile
 
     public string SkipPatterns { get; set; } = string.Empty;
 
+    /// <summary>None uses the proxy from the application settings.</summary>
+    public ProxyKind ProxyKind { get; set; }
+
+    public string ProxyHost { get; set; } = string.Empty;
+
+    public int ProxyPort { get; set; } = 1080;
+
+    public string ProxyUsername { get; set; } = string.Empty;
+
+    public string? ProtectedProxyPassword { get; set; }
+
+    /// <summary>PKCS#12 file offered to FTPS servers that ask for a client certificate.</summary>
+    public string ClientCertificatePath { get; set; } = string.Empty;
+
+    public string? ProtectedClientCertificatePassword { get; set; }
+
     public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
 
     public DateTime ModifiedUtc { get; set; } = DateTime.UtcNow;
@@ -101,6 +117,8 @@ public sealed class SiteProfile
         var clone = Clone();
         clone.ProtectedPassword = null;
         clone.ProtectedKeyPassphrase = null;
+        clone.ProtectedProxyPassword = null;
+        clone.ProtectedClientCertificatePassword = null;
         return clone;
     }
 
