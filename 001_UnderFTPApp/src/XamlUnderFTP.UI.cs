@@ -169,7 +169,7 @@ namespace UnderFTP.App
 
             var dialogs = new UnderFTP.App.Services.DialogService();
             var trustPolicy = new UnderFTP.App.Services.AppHostTrustPolicy(dialogs);
-            var factory = new UnderFTP.Protocols.RemoteFileSystemFactory(vault, trust, trustPolicy, logger, settingsService);
+            var factory = new UnderFTP.Protocols.RemoteFileSystemFactory(vault, trust, trustPolicy, logger, settingsService, dialogs);
             // transfers fills two parameters of the queue, one for each role that
             // SqliteTransferStore serves.
             var queue = new UnderFTP.Transfer.TransferQueue(transfers, sites, factory, logger, settingsService, transfers);

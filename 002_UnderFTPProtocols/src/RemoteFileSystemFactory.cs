@@ -13,14 +13,17 @@ public sealed class RemoteFileSystemFactory : IRemoteFileSystemFactory, ISshTerm
     private readonly IHostTrustPolicy _trustPolicy;
     private readonly IAppLogger _logger;
     private readonly ISettingsService? _settings;
+    private readonly ISshKeyboardInteractivePrompt? _interactivePrompt;
 
     public RemoteFileSystemFactory(
         ICredentialStore vault,
         ITrustStore trustStore,
         IHostTrustPolicy trustPolicy,
         IAppLogger logger,
-        ISettingsService? settings = null)
+        ISettingsService? settings = null,
+        ISshKeyboardInteractivePrompt? interactivePrompt = null)
     {
+        _interactivePrompt = interactivePrompt;
         _vault = vault;
         _trustStore = trustStore;
         _trustPolicy = trustPolicy;
@@ -36,16 +39,21 @@ public sealed class RemoteFileSystemFactory : IRemoteFileSystemFactory, ISshTerm
         var (password, keyPassphrase) = ResolveCredentials(site);
         var (connectTimeout, keepAlive) = ResolveTimeouts(site);
 
-        // Every protocol other than SFTP goes to the FTP adapter, so FTP and FTPS share one path;
-        // only the FTP adapter receives the site's encoding name.
+        var proxy = ResolveProxy(site);
+
+        // Every protocol other than SFTP and SCP goes to the FTP adapter, so FTP and FTPS share
+        // one path; only the FTP adapter receives the site's encoding name and client certificate.
         return site.Protocol switch
         {
             ProtocolKind.Sftp => new SftpRemoteFileSystem(
                 site, password, keyPassphrase, _trustStore, _trustPolicy, _logger,
-                connectTimeout, keepAlive),
+                connectTimeout, keepAlive, _interactivePrompt, proxy),
+            ProtocolKind.Scp => new ScpRemoteFileSystem(
+                site, password, keyPassphrase, _trustStore, _trustPolicy, _logger,
+                connectTimeout, keepAlive, _interactivePrompt, proxy),
             _ => new FtpRemoteFileSystem(
                 site, password, _trustStore, _trustPolicy, _logger, connectTimeout,
-                keepAlive, site.EncodingName),
+                keepAlive, site.EncodingName, proxy, Unprotect(site.ProtectedClientCertificatePassword, site, "client certificate password")),
         };
     }
 
@@ -54,18 +62,48 @@ public sealed class RemoteFileSystemFactory : IRemoteFileSystemFactory, ISshTerm
     {
         // Checked before decrypting anything, so a wrong protocol never touches the credential
         // store.
-        if (site.Protocol != ProtocolKind.Sftp)
+        if (!site.Protocol.UsesSsh())
         {
             throw new InvalidOperationException(
-                "An interactive terminal is only available for SFTP sites. FTP and FTPS do not provide a shell.");
+                "An interactive terminal is only available for SFTP and SCP sites. FTP and FTPS do not provide a shell.");
         }
 
         var (password, keyPassphrase) = ResolveCredentials(site);
         var (connectTimeout, keepAlive) = ResolveTimeouts(site);
 
         return new SshTerminal(
-            site, password, keyPassphrase, _trustStore, _trustPolicy, _logger,
-            connectTimeout, keepAlive);
+            site, password, keyPassphrase!, _trustStore, _trustPolicy, _logger,
+            connectTimeout, keepAlive, _interactivePrompt, ResolveProxy(site));
+    }
+
+    /// <summary>
+    /// The site's own proxy wins; a site set to no proxy uses the default proxy from the settings.
+    /// </summary>
+    private ProxyConfiguration ResolveProxy(SiteProfile site)
+    {
+        if (site.ProxyKind != ProxyKind.None)
+        {
+            return new ProxyConfiguration(site.ProxyKind, site.ProxyHost ?? string.Empty, site.ProxyPort,
+                site.ProxyUsername, Unprotect(site.ProtectedProxyPassword, site, "proxy password"));
+        }
+
+        var settings = _settings?.Current;
+        return settings is null || settings.DefaultProxyKind == ProxyKind.None
+            ? ProxyConfiguration.Direct
+            : new ProxyConfiguration(settings.DefaultProxyKind, settings.ProxyHost ?? string.Empty, settings.ProxyPort,
+                settings.ProxyUsername, settings.ProtectedProxyPassword is { Length: > 0 } secret ? _vault.Unprotect(secret) : null);
+    }
+
+    private string? Unprotect(string? protectedValue, SiteProfile site, string what)
+    {
+        try
+        {
+            return string.IsNullOrEmpty(protectedValue) ? null : _vault.Unprotect(protectedValue);
+        }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException($"The saved {what} for '{site.Name}' could not be read.", ex);
+        }
     }
 
     /// <summary>
