@@ -20,6 +20,9 @@ public sealed class TestServers : IDisposable
     public TempFolder Folder { get; } = new();
     public RecordingTrustPolicy Policy { get; } = new();
     public SqliteTrustStore TrustStore { get; }
+    public SqliteSiteRepository Sites { get; }
+    public SqliteTransferStore Transfers { get; }
+    public JsonSettingsService Settings { get; }
     public UnderFtpDatabase Database { get; }
     public RemoteFileSystemFactory Factory { get; }
     public TestLogger Logger { get; } = new();
@@ -32,7 +35,10 @@ public sealed class TestServers : IDisposable
         Database = new UnderFtpDatabase(Folder.File("underftp.db"));
         Database.InitializeAsync().GetAwaiter().GetResult();
         TrustStore = new SqliteTrustStore(Database);
-        Factory = new RemoteFileSystemFactory(new PlainCredentials(), TrustStore, Policy, Logger);
+        Sites = new SqliteSiteRepository(Database);
+        Transfers = new SqliteTransferStore(Database);
+        Settings = new JsonSettingsService(Folder.File("settings.json"));
+        Factory = new RemoteFileSystemFactory(new PlainCredentials(), TrustStore, Policy, Logger, Settings);
         RemoteFolder = Home + "/t" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(RemoteFolder);
         File.SetUnixFileMode(RemoteFolder, (UnixFileMode)0b111_111_111);

@@ -473,9 +473,10 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         var client = EnsureConnected();
         var normalized = RemotePath.Normalize(path);
         var name = RemotePath.FileName(normalized);
-        // The folder test decides the kind; a path that is neither file nor folder is reported as
-        // a file and its size comes from the GetFileSize call.
+        // The folder test decides the kind; a path that is neither file nor folder gives null, as
+        // callers test for a missing path.
         var isDirectory = await client.DirectoryExists(normalized, cancellationToken).ConfigureAwait(false);
+        if (!isDirectory && !await client.FileExists(normalized, cancellationToken).ConfigureAwait(false)) return null!;
         return new FileEntry
         {
             Name = name,

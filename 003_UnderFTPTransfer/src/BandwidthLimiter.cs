@@ -37,6 +37,7 @@ public sealed class BandwidthLimiter
             return;
         }
 
+        var owed = bytes;
         while (true)
         {
             var rate = BytesPerSecond;
@@ -58,9 +59,10 @@ public sealed class BandwidthLimiter
                 var capacity = System.Math.Max(rate, 1) * 2.0;
                 // At a rate of 1000 B/s the bucket holds at most 2000 tokens.
                 _tokens = System.Math.Min(capacity, _tokens + (elapsedSeconds * rate));
-                // The bytes are deducted before the check, so a negative balance is the debt that
-                // later refills must repay before writes may proceed.
-                _tokens -= bytes;
+                // The bytes are deducted once, before the first check, so a negative balance is the
+                // debt that later refills must repay before writes may proceed.
+                _tokens -= owed;
+                owed = 0;
 
                 if (_tokens >= 0)
                 {

@@ -700,7 +700,7 @@ public sealed class TransferQueue : IAsyncDisposable
                 await ExecuteAttemptAsync(item, token).ConfigureAwait(false);
                 _logger.Info($"Transfer complete: {item.FileName}");
                 item.Verification = ResolveVerification(item, settings);
-                SetTerminal(item, TransferState.Completed, null);
+                if (item.State != TransferState.Skipped) SetTerminal(item, TransferState.Completed, null);
                 _progressState.Remove(id);
                 lock (_gate) { _activeTokens.Remove(id); }
                 _ = RecordHistoryAsync(item);
@@ -804,6 +804,8 @@ public sealed class TransferQueue : IAsyncDisposable
             {
                 lock (_gate) { _activeTokens.Remove(id); }
                 CheckIdle();
+                // The freed slot goes to the next queued job.
+                Wake();
             }
         }
     }
@@ -1176,6 +1178,7 @@ public sealed class TransferQueue : IAsyncDisposable
         item.Transferred = offset;
         item.LastProgressUtc = DateTime.UtcNow;
         ItemUpdated?.Invoke(this, item);
+        await EnsureRemoteDirectoriesAsync(destination, RemotePath.Parent(target), token).ConfigureAwait(false);
         var destinationProgress = new DelegateProgress(total => OnProgress(item, total, LimiterFor(item), token));
         await destination.UploadAsync(tempPath, relayUploadPath, offset, destinationProgress, token).ConfigureAwait(false);
         var destinationSize = await GetSizeSafeAsync(destination, relayUploadPath, token).ConfigureAwait(false);
