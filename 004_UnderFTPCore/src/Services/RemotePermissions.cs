@@ -56,8 +56,8 @@ public static class RemotePermissions
         var files = new List<FileEntry>();
         await CollectAsync(fileSystem, root, folders, files, cancellationToken).ConfigureAwait(false);
 
-        // processed is pre-incremented, so the first report reads 1 of total and the last reads
-        // total of total.
+        // processed is counted before each report, even when there is no progress to report to, so
+        // the first report reads 1 of total and the last reads total of total.
         var total = folders.Count + files.Count;
         var processed = 0;
 
@@ -66,7 +66,8 @@ public static class RemotePermissions
         {
             cancellationToken.ThrowIfCancellationRequested();
             await SetAsync(fileSystem, file, fileMode, cancellationToken).ConfigureAwait(false);
-            progress?.Report(new RemotePermissionProgress(++processed, total, file.FullPath, false));
+            processed++;
+            progress?.Report(new RemotePermissionProgress(processed, total, file.FullPath, false));
         }
 
         // folders is in parent-before-child order, so walking it backwards sets children before
@@ -76,7 +77,8 @@ public static class RemotePermissions
             cancellationToken.ThrowIfCancellationRequested();
             var folder = folders[index];
             await SetAsync(fileSystem, folder, folderMode, cancellationToken).ConfigureAwait(false);
-            progress?.Report(new RemotePermissionProgress(++processed, total, folder.FullPath, true));
+            processed++;
+            progress?.Report(new RemotePermissionProgress(processed, total, folder.FullPath, true));
         }
 
         // Equals total whenever nothing throws, since each collected item is set exactly once.
