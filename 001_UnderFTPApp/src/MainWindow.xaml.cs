@@ -332,7 +332,7 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowSettingsAsync()
     {
-        var dialog = new SettingsDialog(ViewModel.Settings, ViewModel.Paths) { XamlRoot = RootGrid.XamlRoot };
+        var dialog = new SettingsDialog(ViewModel.Settings, ViewModel.Paths, ViewModel.Vault) { XamlRoot = RootGrid.XamlRoot };
         var result = await dialog.ShowAsync();
         if (result != ContentDialogResult.Primary || dialog.Result is null) return;
         await ViewModel.UpdateSettingsAsync(dialog.Result);
@@ -571,7 +571,7 @@ public sealed partial class MainWindow : Window
         var rest = text.Trim();
         var protocol = ProtocolKind.Ftp;
         if (rest.StartsWith("sftp://", StringComparison.OrdinalIgnoreCase)) { protocol = ProtocolKind.Sftp; rest = rest[7..]; }
-        else if (rest.StartsWith("ftps://", StringComparison.OrdinalIgnoreCase)) { protocol = ProtocolKind.Ftps; rest = rest[7..]; }
+        else if (rest.StartsWith("ftps://", StringComparison.OrdinalIgnoreCase)) { protocol = ProtocolKind.FtpsExplicit; rest = rest[7..]; }
         else if (rest.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase)) { protocol = ProtocolKind.Ftp; rest = rest[6..]; }
         var slash = rest.IndexOf('/');
         if (slash >= 0) rest = rest[..slash];

@@ -255,8 +255,6 @@ public sealed partial class MainViewModel : ObservableObject
         if (plaintextPassphrase is not null) site.ProtectedKeyPassphrase = _vault.Protect(plaintextPassphrase);
         if (plaintextProxyPassword is not null) site.ProtectedProxyPassword = _vault.Protect(plaintextProxyPassword);
         if (plaintextClientCertificatePassword is not null) site.ProtectedClientCertificatePassword = _vault.Protect(plaintextClientCertificatePassword);
-        if (site.AuthMethod == AuthenticationMethod.None && plaintextPassword is null && site.ProtectedPassword is null)
-            site.ProtectedPassword = null;
         // After the upsert, the full reload refreshes SiteGroups, _allSites and the count text,
         // and resets SelectedSite to the first visible site.
         await _sites.UpsertAsync(site);

@@ -318,7 +318,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
         // untouched.
         if (plan.Deletions.Count > 0)
         {
-            var remoteCount = plan.Deletions.Count(entry => entry.Action == ComparisonAction.DeleteRemoteOnly);
+            var remoteCount = plan.Deletions.Count(entry => entry.Action == ComparisonAction.DeleteRemote);
             var localCount = plan.Deletions.Count - remoteCount;
             // Example: 2 remote-only and 3 local-only extras give "Delete 2 … on the server and 3
             // … locally?".
@@ -345,9 +345,9 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                if (entry.Action == ComparisonAction.DeleteRemoteOnly)
+                if (entry.Action == ComparisonAction.DeleteRemote)
                     await Remote.FileSystem!.DeleteFileAsync(entry.RemotePath, cancellationToken).ConfigureAwait(true);
-                else if (entry.Action == ComparisonAction.DeleteLocalOnly)
+                else if (entry.Action == ComparisonAction.DeleteLocal)
                     File.Delete(entry.LocalPath);
                 deleted++;
             }
@@ -386,7 +386,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
             if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
 
             StatusText = $"Downloading {entry.Name} for editing…";
-            await Remote.FileSystem.DownloadAsync(entry.FullPath, localPath).ConfigureAwait(true);
+            await Remote.FileSystem.DownloadAsync(entry.FullPath, localPath, 0, null!).ConfigureAwait(true);
             // Taken after the download and before the editor opens. The download itself is never
             // counted as a user edit.
             var snapshot = EditWorkspace.Capture(localPath);

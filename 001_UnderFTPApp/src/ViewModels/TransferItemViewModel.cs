@@ -73,7 +73,7 @@ public sealed partial class TransferItemViewModel : ObservableObject
         ProgressPercent = Model.ProgressPercent;
         // When Size is zero or unknown there is nothing to measure against, so the progress column
         // falls back to the state text.
-        if (Model.Direction == TransferDirection.RemoteToRemote && Model.Relayed)
+        if (Model.Direction == TransferDirection.ServerToServer && Model.Relayed)
         {
             ProgressText = Model.Size > 0
                 ? $"{Format.SizeOf(Model.SourceTransferred)} down · {Format.SizeOf(Model.Transferred)} up of {Format.SizeOf(Model.Size)}"
@@ -91,10 +91,10 @@ public sealed partial class TransferItemViewModel : ObservableObject
         // too, so a leftover message on a resumed transfer still shows as detail without marking
         // the row.
         HasError = !string.IsNullOrEmpty(Model.Error) &&
-                   (Model.State == TransferState.Failed || Model.State == TransferState.Error);
-        CanPause = Model.State is TransferState.Queued or TransferState.Transferring;
-        CanResume = Model.State is TransferState.Paused or TransferState.Failed or TransferState.Cancelled or TransferState.Error;
-        CanCancel = Model.State is TransferState.Queued or TransferState.Transferring;
+                   (Model.State == TransferState.Failed || Model.State == TransferState.Failed);
+        CanPause = Model.State is TransferState.Queued or TransferState.Running;
+        CanResume = Model.State is TransferState.Paused or TransferState.Failed or TransferState.Canceled or TransferState.Failed;
+        CanCancel = Model.State is TransferState.Queued or TransferState.Running;
         // These two are computed from Model rather than stored, so they need explicit
         // notifications for bindings to update.
         OnPropertyChanged(nameof(ProgressPercentText));
@@ -107,12 +107,12 @@ public sealed partial class TransferItemViewModel : ObservableObject
         // Below 1 B/s the estimate is left blank, so the division never runs on zero, negative or
         // near-zero speed; the ETA also clears once Transferred reaches Size or the item leaves
         // Transferring.
-        if (bytesPerSecond > 1 && Model.Size > Model.Transferred && Model.State == TransferState.Transferring)
+        if (bytesPerSecond > 1 && Model.Size > Model.Transferred && Model.State == TransferState.Running)
         {
             // A relayed remote-to-remote copy moves every byte twice, down from the source then up
             // to the destination, so both legs count: Size 100 MB with 60 down and 20 up leaves 40
             // + 80 = 120 MB.
-            var remaining = Model.Direction == TransferDirection.RemoteToRemote && Model.Relayed
+            var remaining = Model.Direction == TransferDirection.ServerToServer && Model.Relayed
                 ? (Model.Size - Model.SourceTransferred) + (Model.Size - Model.Transferred)
                 : Model.Size - Model.Transferred;
             var seconds = remaining / bytesPerSecond;

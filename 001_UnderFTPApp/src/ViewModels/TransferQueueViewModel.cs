@@ -244,7 +244,7 @@ public sealed partial class TransferQueueViewModel : ObservableObject
                     {
                         // A relayed move counts both legs, download from the source and upload to
                         // the target, so both byte counters are summed.
-                        var current = vm.Model.Direction == TransferDirection.Move && vm.Model.Relayed
+                        var current = vm.Model.Direction == TransferDirection.ServerToServer && vm.Model.Relayed
                             ? vm.Model.SourceTransferred + vm.Model.Transferred
                             : vm.Model.Transferred;
                         // Math.Max clamps to zero, so a counter that drops, for example on retry,
@@ -252,7 +252,7 @@ public sealed partial class TransferQueueViewModel : ObservableObject
                         vm.SetSpeed(Math.Max(0, (current - last) / elapsed));
                     }
                 }
-                _lastBytes[vm.Model.Id] = vm.Model.Direction == TransferDirection.Move && vm.Model.Relayed
+                _lastBytes[vm.Model.Id] = vm.Model.Direction == TransferDirection.ServerToServer && vm.Model.Relayed
                     ? vm.Model.SourceTransferred + vm.Model.Transferred
                     : vm.Model.Transferred;
                 _lastTick[vm.Model.Id] = now;
@@ -280,7 +280,7 @@ public sealed partial class TransferQueueViewModel : ObservableObject
             var m = item.Model;
             // A relayed move transfers its data twice, so it counts double: 100 bytes becomes 200
             // in the total.
-            var multiplier = m.Direction == TransferDirection.Move && m.Relayed ? 2L : 1L;
+            var multiplier = m.Direction == TransferDirection.ServerToServer && m.Relayed ? 2L : 1L;
             total += m.Size * multiplier;
             done += m.State is TransferState.Completed or TransferState.Skipped
                 ? m.Size * multiplier

@@ -103,7 +103,7 @@ namespace UnderFTP.App.Views
 
                 _result = result;
                 var differences = result.Entries
-                    .Where(entry => entry.State != ComparisonState.Identical)
+                    .Where(entry => entry.State != ComparisonState.Same)
                     .ToList();
 
                 EntryList.ItemsSource = differences;

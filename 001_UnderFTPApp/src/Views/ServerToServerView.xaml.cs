@@ -20,8 +20,8 @@ public sealed partial class ServerToServerView : UserControl
         // ViewModel is assigned before InitializeComponent because the x:Bind expressions in the
         // markup read it.
         InitializeComponent();
-        SourceBrowser.Initialize(viewModel, viewModel.Source, source: true);
-        DestinationBrowser.Initialize(viewModel, viewModel.Destination, source: false);
+        SourceBrowser.Initialize(viewModel, viewModel.Source, isSource: true);
+        DestinationBrowser.Initialize(viewModel, viewModel.Destination, isSource: false);
     }
 
     public ServerToServerSessionViewModel ViewModel { get; }

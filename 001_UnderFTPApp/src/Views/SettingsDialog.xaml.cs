@@ -64,10 +64,10 @@ public sealed partial class SettingsDialog : ContentDialog
         {
             ConflictPolicy.Skip => 1,
             ConflictPolicy.Overwrite => 2,
-            ConflictPolicy.OverwriteIfDifferent => 3,
+            ConflictPolicy.OverwriteIfDifferentSize => 3,
             ConflictPolicy.OverwriteIfNewer => 4,
-            ConflictPolicy.ResumeOrOverwrite => 5,
-            ConflictPolicy.Append => 6,
+            ConflictPolicy.Resume => 5,
+            ConflictPolicy.Rename => 6,
             _ => 0
         };
         TempDirectoryBox.Text = settings.TempDirectory;

@@ -134,7 +134,7 @@ public sealed partial class SiteEditorView : UserControl
         // SelectProtocol maps FTPS and FTPES to the same list entry, so the mode box carries the
         // distinction. It is set before SelectProtocol so SelectedProtocol reads the right variant
         // when the protocol selection changes.
-        FtpsModeBox.SelectedIndex = _editing.Protocol == ProtocolKind.Ftpes ? 1 : 0;
+        FtpsModeBox.SelectedIndex = _editing.Protocol == ProtocolKind.FtpsImplicit ? 1 : 0;
         SelectProtocol(_editing.Protocol);
         SelectAuth(_editing.AuthMethod);
         UpdatePasswordHint(site is not null);
@@ -199,7 +199,7 @@ public sealed partial class SiteEditorView : UserControl
         // The client certificate only applies to FTPS and FTPES. Other protocols save an empty
         // path even if the box still has text. The certificate password is still read below from
         // its own box.
-        candidate.ClientCertificatePath = protocol is ProtocolKind.Ftps or ProtocolKind.Ftpes
+        candidate.ClientCertificatePath = protocol is ProtocolKind.FtpsExplicit or ProtocolKind.FtpsImplicit
             ? ClientCertificatePathBox.Text.Trim()
             : string.Empty;
 
@@ -261,13 +261,13 @@ public sealed partial class SiteEditorView : UserControl
     private ProtocolKind SelectedProtocol()
     {
         // The protocol list items carry their protocol name in Tag. The single "Ftps" entry is
-        // split by the mode box, where index 1 gives FTPES and anything else gives implicit FTPS.
+        // split by the mode box, where index 1 gives implicit FTPS and anything else explicit.
         // A missing or unknown tag falls back to plain FTP.
         var selected = (ProtocolBox.SelectedItem as ComboBoxItem)?.Tag as string;
         return selected switch
         {
             "Ftp" => ProtocolKind.Ftp,
-            "Ftps" => FtpsModeBox.SelectedIndex == 1 ? ProtocolKind.Ftpes : ProtocolKind.Ftps,
+            "Ftps" => FtpsModeBox.SelectedIndex == 1 ? ProtocolKind.FtpsImplicit : ProtocolKind.FtpsExplicit,
             "Sftp" => ProtocolKind.Sftp,
             "Scp" => ProtocolKind.Scp,
             _ => ProtocolKind.Ftp
@@ -292,7 +292,7 @@ public sealed partial class SiteEditorView : UserControl
         {
             ProtocolKind.Sftp => 2,
             ProtocolKind.Scp => 3,
-            ProtocolKind.Ftps or ProtocolKind.Ftpes => 1,
+            ProtocolKind.FtpsExplicit or ProtocolKind.FtpsImplicit => 1,
             _ => 0
         };
     }
@@ -352,12 +352,12 @@ public sealed partial class SiteEditorView : UserControl
     {
         ConflictPolicyBox.SelectedIndex = policy switch
         {
-            ConflictPolicy.ResumeIfPossible => 1,
+            ConflictPolicy.Resume => 1,
             ConflictPolicy.Overwrite => 2,
             ConflictPolicy.Skip => 3,
-            ConflictPolicy.RenameDestination => 4,
-            ConflictPolicy.ResumeOrOverwrite => 5,
-            ConflictPolicy.ResumeOrRename => 6,
+            ConflictPolicy.Rename => 4,
+            ConflictPolicy.OverwriteIfNewer => 5,
+            ConflictPolicy.OverwriteIfDifferentSize => 6,
             _ => 0
         };
     }
@@ -441,7 +441,7 @@ public sealed partial class SiteEditorView : UserControl
         var protocol = SelectedProtocol();
         var ssh = protocol.UsesSsh();
         var scp = protocol == ProtocolKind.Scp;
-        var ftps = protocol is ProtocolKind.Ftps or ProtocolKind.Ftpes;
+        var ftps = protocol is ProtocolKind.FtpsExplicit or ProtocolKind.FtpsImplicit;
         var auth = SelectedAuth();
         var privateKey = ssh && auth == AuthenticationMethod.PrivateKey;
         // Keyboard-interactive and agent logins may still use a typed password. For these methods
