@@ -196,4 +196,28 @@ public sealed class CoreServicesTests : IDisposable
         Assert.DoesNotContain("dXNlcjpwdw", text);
         Assert.Contains("user=bob", text);
     }
+
+    [Fact]
+    public void SiteInterchange_imports_a_site_manager_file_and_round_trips_both_export_formats()
+    {
+        const string xml = """
+            <?xml version="1.0" encoding="UTF-8"?>
+            <FileZilla3><Servers><Folder expanded="1">Work
+              <Server><Host>h</Host><Port>2222</Port><Protocol>1</Protocol><User>u</User><Logontype>1</Logontype>
+                <Pass encoding="base64">c2VjcmV0</Pass><RemoteDir>1 0 3 var 3 www</RemoteDir>web</Server>
+            </Folder></Servers></FileZilla3>
+            """;
+        var parsed = SiteInterchange.Parse("sites.xml", xml);
+        var item = Assert.Single(SiteInterchange.Materialize(parsed, ["web"], secret => "protected:" + secret));
+        Assert.Equal(("web (2)", "Work", ProtocolKind.Sftp, 2222, "/var/www", "protected:secret"),
+            (item.Site.Name, item.Site.GroupName, item.Site.Protocol, item.Site.Port, item.Site.InitialRemotePath, item.Site.ProtectedPassword));
+        Assert.NotNull(item.Warning);
+
+        var back = Assert.Single(SiteInterchange.Parse("out.xml", SiteInterchange.BuildFileZillaXml([item.Site])).Entries);
+        Assert.Equal((item.Site.Name, "Work", 2222, "/var/www", null), (back.Site.Name, back.Site.GroupName, back.Site.Port, back.Site.InitialRemotePath, back.Password));
+
+        var json = SiteInterchange.Parse("out.json", SiteInterchange.BuildUnderFtpJson([item.Site]));
+        Assert.Equal(("UnderFTP JSON", "protected:secret"), (json.Format, Assert.Single(json.Entries).Site.ProtectedPassword));
+        Assert.Throws<InvalidDataException>(() => SiteInterchange.Parse("x.txt", "neither"));
+    }
 }
