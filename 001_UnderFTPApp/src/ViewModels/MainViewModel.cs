@@ -106,6 +106,16 @@ public sealed partial class MainViewModel : ObservableObject
         await ReloadSitesAsync();
         Transfers.Start();
         UpdateConnectionSummary();
+        // The startup update check runs in the background and speaks only when there is news.
+        if (Settings.CheckForUpdatesOnStartup) _ = NotifyIfUpdateAvailableAsync();
+    }
+
+    private async Task NotifyIfUpdateAvailableAsync()
+    {
+        var result = await Helpers.UpdateChecker.CheckAsync(Helpers.UpdateChecker.CurrentVersion);
+        if (result.Status == Helpers.UpdateCheckStatus.UpdateAvailable)
+            await _dialogs.ShowMessageAsync("Update available",
+                $"UnderFTP {Helpers.UpdateChecker.FormatVersion(result.LatestVersion)} is available; you have {Helpers.UpdateChecker.FormatVersion(result.CurrentVersion)}.");
     }
 
     public async Task ReloadSitesAsync()
