@@ -170,15 +170,22 @@ public sealed class TransferQueueTests : IAsyncLifetime
         Assert.InRange(clock.Elapsed.TotalSeconds, 1.5, 30);
     }
 
-    [Fact]
-    public async Task Pauses_and_resumes_a_running_transfer()
+    /// <summary>A 4 MB upload at 1 MB/s, once its first bytes are sent.</summary>
+    private async Task<(TransferQueue Queue, TransferItem Item, string Local)> StartSlowUploadAsync(string name)
     {
         var site = await SavedSiteAsync(ProtocolKind.Sftp);
-        var local = LocalFile("big.bin", 4 * 1024 * 1024);
+        var local = LocalFile(name, 4 * 1024 * 1024);
         var queue = await StartQueueAsync(s => s.BandwidthLimitKBps = 1024);
         var item = (await TransferPlanner.CreateUploadPlanAsync(site, [local], _servers.RemoteFolder, 1, _servers.Settings.Current)).Single();
         await queue.EnqueueAsync([item]);
         await WaitUntilAsync(() => item.State == TransferState.Running && item.Transferred > 0, () => "the upload to start");
+        return (queue, item, local);
+    }
+
+    [Fact]
+    public async Task Pauses_and_resumes_a_running_transfer()
+    {
+        var (queue, item, local) = await StartSlowUploadAsync("big.bin");
 
         queue.Pause(item.Id);
         await WaitForStateAsync(item, TransferState.Paused);
@@ -195,12 +202,7 @@ public sealed class TransferQueueTests : IAsyncLifetime
     [Fact]
     public async Task A_cancelled_transfer_stops_and_its_partial_upload_is_removed()
     {
-        var site = await SavedSiteAsync(ProtocolKind.Sftp);
-        var local = LocalFile("gone.bin", 4 * 1024 * 1024);
-        var queue = await StartQueueAsync(s => s.BandwidthLimitKBps = 1024);
-        var item = (await TransferPlanner.CreateUploadPlanAsync(site, [local], _servers.RemoteFolder, 1, _servers.Settings.Current)).Single();
-        await queue.EnqueueAsync([item]);
-        await WaitUntilAsync(() => item.State == TransferState.Running && item.Transferred > 0, () => "the upload to start");
+        var (queue, item, _) = await StartSlowUploadAsync("gone.bin");
 
         queue.Cancel(item.Id);
         await WaitForStateAsync(item, TransferState.Canceled);
