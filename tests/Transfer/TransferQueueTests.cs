@@ -111,16 +111,17 @@ public sealed class TransferQueueTests : IAsyncLifetime
 
         var viaSftp = (await TransferPlanner.CreateUploadPlanAsync(sftp, [local], _servers.RemoteFolder + "/s", 1, _servers.Settings.Current)).Single();
         var viaFtp = (await TransferPlanner.CreateUploadPlanAsync(ftp, [local], _servers.RemoteFolder + "/f", 2, _servers.Settings.Current)).Single();
-        await queue.EnqueueAsync([viaSftp, viaFtp]);
-        await WaitForStateAsync(viaSftp, TransferState.Completed);
-        await WaitForStateAsync(viaFtp, TransferState.Completed);
+        var viaScp = (await TransferPlanner.CreateUploadPlanAsync(await SavedSiteAsync(ProtocolKind.Scp), [local], _servers.RemoteFolder + "/t", 3, _servers.Settings.Current)).Single();
+        await queue.EnqueueAsync([viaSftp, viaFtp, viaScp]);
+        foreach (var item in new[] { viaSftp, viaFtp, viaScp }) await WaitForStateAsync(item, TransferState.Completed);
 
         var expected = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(local)));
         Assert.Equal(TransferVerification.Checksum, viaSftp.Verification);
         Assert.Equal(expected, viaSftp.ActualChecksum, ignoreCase: true);
+        Assert.Equal(expected, viaScp.ActualChecksum, ignoreCase: true);
         Assert.Null(viaFtp.ActualChecksum);
-        await WaitUntilAsync(() => queue.GetHistoryAsync().Result.Count == 2, () => "the history");
-        Assert.Equal(["size (checksum unavailable)", "checksum:sha256"],
+        await WaitUntilAsync(() => queue.GetHistoryAsync().Result.Count == 3, () => "the history");
+        Assert.Equal(["size (checksum unavailable)", "checksum:sha256", "checksum:sha256"],
             (await queue.GetHistoryAsync()).OrderBy(h => h.RemotePath).Select(h => h.Verification));
     }
 
