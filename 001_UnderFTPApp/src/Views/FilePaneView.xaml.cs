@@ -256,6 +256,10 @@ public sealed partial class FilePaneView : UserControl
             AutomationProperties.SetAutomationId(properties, "RemotePropertiesMenuItem");
             properties.Click += async (_, _) => await ShowPropertiesAsync();
             menu.Items.Add(properties);
+            var permissions = new MenuFlyoutItem { Text = "Permissions of folder contents…", Icon = new FontIcon { Glyph = "\uE72E" } };
+            AutomationProperties.SetAutomationId(permissions, "RemoteRecursivePermissionsMenuItem");
+            permissions.Click += async (_, _) => await ShowRecursivePermissionsAsync();
+            menu.Items.Add(permissions);
             var url = new MenuFlyoutItem { Text = "Copy URL", Icon = new FontIcon { Glyph = "\uE71B" } };
             url.Click += (_, _) => CopySelectedUrl();
             menu.Items.Add(url);
@@ -608,6 +612,21 @@ public sealed partial class FilePaneView : UserControl
         var dialog = new RemotePropertiesDialog(entry) { XamlRoot = XamlRoot };
         if (await dialog.ShowAsync() == ContentDialogResult.Primary && dialog.NewMode is { } mode)
             await _session.SetRemotePermissionsAsync(entry, mode);
+    }
+
+    /// <summary>Sets folder and file modes through the whole tree of the selected remote folder.</summary>
+    private async System.Threading.Tasks.Task ShowRecursivePermissionsAsync()
+    {
+        var entry = SelectedEntries().FirstOrDefault();
+        if (_session?.Remote.FileSystem is not { } fileSystem || entry is null || !entry.IsDirectory)
+            return;
+        var dialog = new RecursivePermissionsDialog(entry,
+            cancellationToken => RemotePermissions.CountAsync(fileSystem, entry, cancellationToken),
+            (folderMode, fileMode, progress, cancellationToken) => RemotePermissions.ApplyAsync(fileSystem, entry, folderMode, fileMode, progress, cancellationToken))
+        { XamlRoot = XamlRoot };
+        await dialog.ShowAsync();
+        if (dialog.WasApplied)
+            await ViewModel.RefreshAsync();
     }
 
     private void ErrorBar_CloseClick(InfoBar sender, object args) { if (_viewModel is not null) _viewModel.ErrorMessage = null; }
