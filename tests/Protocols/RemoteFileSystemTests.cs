@@ -36,6 +36,8 @@ public sealed class RemoteFileSystemTests : IDisposable
         var folder = _servers.RemoteFolder + "/new";
 
         await fs.CreateDirectoryAsync(folder);
+        Assert.True((await fs.GetEntryAsync(folder))!.IsDirectory);
+        Assert.Null(await fs.GetEntryAsync(folder + "/missing.txt"));
         await fs.CreateFileAsync(folder + "/empty.txt");
         await fs.RenameAsync(folder + "/empty.txt", folder + "/renamed.txt");
         Assert.False(await fs.ExistsAsync(folder + "/empty.txt"));
