@@ -550,7 +550,8 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             }
             return result.Algorithm == requested ? result.Value : null;
         }
-        catch (Exception exception) when (exception is FluentFTP.Exceptions.FtpCommandException or NotSupportedException or InvalidOperationException)
+        catch (Exception exception) when (exception is FluentFTP.Exceptions.FtpCommandException or FluentFTP.Exceptions.FtpHashUnsupportedException
+            or NotSupportedException or InvalidOperationException)
         {
             // Unsupported or refused hashing is logged at debug level and treated as unavailable.
             _logger.Debug($"FTP checksum unavailable for '{path}': {exception.Message}");

@@ -1507,7 +1507,7 @@ public sealed class TransferQueue : IAsyncDisposable
                 AverageBytesPerSecond = item.Transferred / seconds,
                 Verification = item.Verification switch
                 {
-                    TransferVerification.Checksum => item.ActualChecksum is null
+                    TransferVerification.Checksum => item.ActualChecksum is null || item.ExpectedChecksum is null
                         ? "size (checksum unavailable)"
                         : "checksum:" + item.ChecksumAlgorithm.ShortName(),
                     TransferVerification.SizeOnly => "size",

@@ -114,14 +114,25 @@ public sealed class TransferQueueTests : IAsyncLifetime
         var viaScp = (await TransferPlanner.CreateUploadPlanAsync(await SavedSiteAsync(ProtocolKind.Scp), [local], _servers.RemoteFolder + "/t", 3, _servers.Settings.Current)).Single();
         await queue.EnqueueAsync([viaSftp, viaFtp, viaScp]);
         foreach (var item in new[] { viaSftp, viaFtp, viaScp }) await WaitForStateAsync(item, TransferState.Completed);
+        // vsftpd has no HASH: a download from it is verified by size.
+        var back = new TransferItem
+        {
+            SiteId = ftp.Id, SiteName = ftp.Name, Direction = TransferDirection.Download,
+            LocalPath = _servers.Folder.File("back.bin"), RemotePath = viaFtp.RemotePath, Size = viaFtp.Size,
+            Verification = TransferVerification.Checksum,
+        };
+        await queue.EnqueueAsync([back]);
+        await WaitForStateAsync(back, TransferState.Completed);
+        Assert.Null(back.ExpectedChecksum);
+        Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(back.LocalPath));
 
         var expected = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(local)));
         Assert.Equal(TransferVerification.Checksum, viaSftp.Verification);
         Assert.Equal(expected, viaSftp.ActualChecksum, ignoreCase: true);
         Assert.Equal(expected, viaScp.ActualChecksum, ignoreCase: true);
         Assert.Null(viaFtp.ActualChecksum);
-        await WaitUntilAsync(() => queue.GetHistoryAsync().Result.Count == 3, () => "the history");
-        Assert.Equal(["size (checksum unavailable)", "checksum:sha256", "checksum:sha256"],
+        await WaitUntilAsync(() => queue.GetHistoryAsync().Result.Count == 4, () => "the history");
+        Assert.Equal(["size (checksum unavailable)", "size (checksum unavailable)", "checksum:sha256", "checksum:sha256"],
             (await queue.GetHistoryAsync()).OrderBy(h => h.RemotePath).Select(h => h.Verification));
     }
 
