@@ -280,6 +280,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
                 FullPath = fullPath,
                 IsDirectory = item.Type == FtpObjectType.Directory,
                 IsLink = item.Type == FtpObjectType.Link,
+                IsHidden = item.Name.StartsWith(".", StringComparison.Ordinal),
                 Size = item.Type == FtpObjectType.File ? item.Size : 0,
                 Modified = item.Modified == DateTime.MinValue ? null : item.Modified,
                 Permissions = item.RawPermissions ?? string.Empty,

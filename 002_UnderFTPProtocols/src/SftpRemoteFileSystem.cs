@@ -205,6 +205,7 @@ public sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
                 FullPath = RemotePath.Combine(normalized, item.Name),
                 IsDirectory = item.IsDirectory,
                 IsLink = item.IsSymbolicLink,
+                IsHidden = item.Name.StartsWith(".", StringComparison.Ordinal),
                 Size = item.IsDirectory ? 0 : item.Length,
                 Modified = item.LastWriteTime,
                 Permissions = BuildPermissions(item),

@@ -54,7 +54,8 @@ public sealed class RemoteServicesTests : IAsyncLifetime
     [Fact]
     public async Task RemoteSearch_finds_matches_by_glob_and_regex_below_the_root()
     {
-        var byGlob = await RemoteSearch.RunAsync(_fs, new RemoteSearchOptions { Root = Root, Pattern = "*.txt", IncludeDirectories = false });
+        File.WriteAllText(Path.Combine(Root, "src/.hidden.txt"), "h");
+        var byGlob = await RemoteSearch.RunAsync(_fs, new RemoteSearchOptions { Root = Root, Pattern = "*.txt", IncludeDirectories = false, IncludeHidden = false });
         Assert.Equal(["src/a.txt", "src/sub/c.txt"], byGlob.Matches.Select(m => m.RelativePath).Order());
 
         var byRegex = await RemoteSearch.RunAsync(_fs, new RemoteSearchOptions { Root = Root, Pattern = "^su", Regex = true });
