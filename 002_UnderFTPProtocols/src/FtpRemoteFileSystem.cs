@@ -478,13 +478,26 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         // callers test for a missing path.
         var isDirectory = await client.DirectoryExists(normalized, cancellationToken).ConfigureAwait(false);
         if (!isDirectory && !await client.FileExists(normalized, cancellationToken).ConfigureAwait(false)) return null!;
+        // An unknown size (-1) is stored as 0 and an unknown time (DateTime.MinValue) as null; a
+        // server that refuses SIZE or MDTM leaves them unknown.
+        long size = -1;
+        var modified = DateTime.MinValue;
+        try
+        {
+            if (!isDirectory) size = await client.GetFileSize(normalized, -1, cancellationToken).ConfigureAwait(false);
+            modified = await client.GetModifiedTime(normalized, cancellationToken).ConfigureAwait(false);
+        }
+        catch (FluentFTP.Exceptions.FtpCommandException exception)
+        {
+            _logger.Debug($"FTP GetEntry '{normalized}' size or modified time failed: {exception.Message}");
+        }
         return new FileEntry
         {
             Name = name,
             FullPath = normalized,
             IsDirectory = isDirectory,
-            Size = isDirectory ? 0 : await client.GetFileSize(normalized, -1, cancellationToken).ConfigureAwait(false),
-            Modified = await client.GetModifiedTime(normalized, cancellationToken).ConfigureAwait(false),
+            Size = size < 0 ? 0 : size,
+            Modified = modified == DateTime.MinValue ? null : modified,
         };
     }
 
@@ -608,6 +621,14 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         if (resumeOffset < 0)
         {
             resumeOffset = 0;
+        }
+
+        // Paths are placed raw into command strings. A CR or LF would end the command early and
+        // start another one on the control channel.
+        var lineBreaks = new[] { '\r', '\n' };
+        if (sourceName.IndexOfAny(lineBreaks) >= 0 || targetName.IndexOfAny(lineBreaks) >= 0)
+        {
+            throw new ArgumentException("FTP paths must not contain line breaks.");
         }
 
         // Both sides are switched to binary type so the direct copy is not altered by ASCII

@@ -98,6 +98,7 @@ internal static class SshConnectionSupport
         }
 
         info.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
+        info.ChannelCloseTimeout = TimeSpan.FromSeconds(5);
         return info;
     }
 }

@@ -36,7 +36,9 @@ public sealed class RemoteFileSystemTests : IDisposable
         var folder = _servers.RemoteFolder + "/new";
 
         await fs.CreateDirectoryAsync(folder);
-        Assert.True((await fs.GetEntryAsync(folder))!.IsDirectory);
+        var created = (await fs.GetEntryAsync(folder))!;
+        Assert.True(created.IsDirectory);
+        Assert.NotEqual(DateTime.MinValue, created.Modified ?? DateTime.UtcNow);
         Assert.Null(await fs.GetEntryAsync(folder + "/missing.txt"));
         await fs.CreateFileAsync(folder + "/empty.txt");
         await fs.RenameAsync(folder + "/empty.txt", folder + "/renamed.txt");
@@ -205,6 +207,8 @@ public sealed class RemoteFileSystemTests : IDisposable
         await fxp.TransferFileFxpAsync(_servers.RemoteFolder + "/fxp.bin", target, _servers.RemoteFolder + "/copy/fxp.bin", 0, true, new ProgressLog());
 
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(_servers.RemoteFolder, "copy", "fxp.bin")));
+        await Assert.ThrowsAsync<ArgumentException>(() => fxp.TransferFileFxpAsync(
+            _servers.RemoteFolder + "/fxp.bin", target, _servers.RemoteFolder + "/x\r\nDELE fxp.bin", 0, false, null));
     }
 
     internal static byte[] RandomBytes(int length) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(length);
