@@ -26,6 +26,7 @@ public sealed class TestServers : IDisposable
     public UnderFtpDatabase Database { get; }
     public RemoteFileSystemFactory Factory { get; }
     public TestLogger Logger { get; } = new();
+    public AnsweringPrompt Prompt { get; } = new();
 
     /// <summary>A folder of this test's own under the user's home, as the server sees it.</summary>
     public string RemoteFolder { get; }
@@ -38,7 +39,7 @@ public sealed class TestServers : IDisposable
         Sites = new SqliteSiteRepository(Database);
         Transfers = new SqliteTransferStore(Database);
         Settings = new JsonSettingsService(Folder.File("settings.json"));
-        Factory = new RemoteFileSystemFactory(new PlainCredentials(), TrustStore, Policy, Logger, Settings);
+        Factory = new RemoteFileSystemFactory(new PlainCredentials(), TrustStore, Policy, Logger, Settings, Prompt);
         RemoteFolder = Home + "/t" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(RemoteFolder);
         File.SetUnixFileMode(RemoteFolder, (UnixFileMode)0b111_111_111);
@@ -97,6 +98,15 @@ public sealed class RecordingTrustPolicy : IHostTrustPolicy
         lock (Certificates) Certificates.Add(certificate);
         return Task.FromResult(Answer);
     }
+}
+
+/// <summary>Answers each keyboard-interactive round with the answers it is given; null is Cancel.</summary>
+public sealed class AnsweringPrompt : ISshKeyboardInteractivePrompt
+{
+    public IReadOnlyList<string>? Answers { get; set; }
+
+    public Task<IReadOnlyList<string>> PromptAsync(SshKeyboardInteractiveChallenge challenge, CancellationToken cancellationToken = default) =>
+        Task.FromResult(Answers!);
 }
 
 public sealed class TestLogger : IAppLogger

@@ -32,6 +32,11 @@ internal static class SshConnectionSupport
                     ? questions.Select(q => q.SuggestedValue ?? string.Empty).ToList()
                     : prompt.PromptAsync(new SshKeyboardInteractiveChallenge(
                         site.Host, site.Port, site.Username, e.Instruction, questions)).GetAwaiter().GetResult();
+                // A cancelled prompt gives no answers and ends the login as failed.
+                if (answers is null)
+                {
+                    throw new SshAuthenticationException("The keyboard-interactive login was cancelled.");
+                }
                 var index = 0;
                 foreach (var question in e.Prompts)
                 {

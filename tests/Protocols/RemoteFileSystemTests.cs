@@ -105,9 +105,13 @@ public sealed class RemoteFileSystemTests : IDisposable
         (keySite.AuthMethod, keySite.PrivateKeyPath, keySite.ProtectedPassword) = (AuthenticationMethod.PrivateKey, TestServers.KeyPath, null);
         await using (var fs = await _servers.ConnectAsync(keySite)) Assert.True(fs.IsConnected);
 
+        // The saved password is wrong, so only the prompt's answers can log in.
         var interactiveSite = TestServers.Site(ProtocolKind.Sftp);
-        interactiveSite.AuthMethod = AuthenticationMethod.KeyboardInteractive;
+        (interactiveSite.AuthMethod, interactiveSite.ProtectedPassword) = (AuthenticationMethod.KeyboardInteractive, "wrong");
+        _servers.Prompt.Answers = [TestServers.Password];
         await using (var fs = await _servers.ConnectAsync(interactiveSite)) Assert.True(fs.IsConnected);
+        _servers.Prompt.Answers = null;
+        await Assert.ThrowsAsync<RemoteAuthenticationException>(() => _servers.ConnectAsync(interactiveSite));
 
         keySite.PrivateKeyPath = _servers.Folder.File("missing_key");
         await Assert.ThrowsAsync<FileNotFoundException>(() => _servers.ConnectAsync(keySite));
