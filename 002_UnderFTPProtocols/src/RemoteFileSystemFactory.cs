@@ -77,20 +77,22 @@ public sealed class RemoteFileSystemFactory : IRemoteFileSystemFactory, ISshTerm
     }
 
     /// <summary>
-    /// The site's own proxy wins; a site set to no proxy uses the default proxy from the settings.
+    /// The site's own proxy wins; a site set to no proxy uses the default proxy from the settings,
+    /// and a site set to SOCKS5, which has no proxy host of its own, the SOCKS proxy set there.
     /// </summary>
     private ProxyConfiguration ResolveProxy(SiteProfile site)
     {
-        if (site.ProxyKind != ProxyKind.None)
+        if (site.ProxyKind is not (ProxyKind.None or ProxyKind.Socks5))
         {
             return new ProxyConfiguration(site.ProxyKind, site.ProxyHost ?? string.Empty, site.ProxyPort,
                 site.ProxyUsername, Unprotect(site.ProtectedProxyPassword, site, "proxy password"));
         }
 
         var settings = _settings?.Current;
-        return settings is null || settings.DefaultProxyKind == ProxyKind.None
+        var kind = site.ProxyKind == ProxyKind.Socks5 ? ProxyKind.Socks5 : settings?.DefaultProxyKind ?? ProxyKind.None;
+        return settings is null || kind == ProxyKind.None
             ? ProxyConfiguration.Direct
-            : new ProxyConfiguration(settings.DefaultProxyKind, settings.ProxyHost ?? string.Empty, settings.ProxyPort,
+            : new ProxyConfiguration(kind, settings.ProxyHost ?? string.Empty, settings.ProxyPort,
                 settings.ProxyUsername, settings.ProtectedProxyPassword is { Length: > 0 } secret ? _vault.Unprotect(secret) : null);
     }
 

@@ -142,6 +142,43 @@ public sealed class RemoteFileSystemTests : IDisposable
     }
 
     [Fact]
+    public async Task A_site_set_to_socks5_goes_through_the_socks_proxy_of_the_settings()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var settings = await _servers.Settings.LoadAsync();
+        (settings.ProxyHost, settings.ProxyPort) = (TestServers.Host, port);
+        await _servers.Settings.SaveAsync(settings);
+        var site = TestServers.Site(ProtocolKind.Sftp);
+        site.ProxyKind = ProxyKind.Socks5;
+
+        // With no proxy listening yet the site cannot connect; OpenSSH's dynamic forwarding then
+        // serves as the SOCKS5 proxy.
+        await Assert.ThrowsAnyAsync<Exception>(() => _servers.ConnectAsync(site));
+        var proxy = Process.Start("ssh", ["-N", "-D", $"{TestServers.Host}:{port}", "-i", TestServers.KeyPath, "-p", site.Port.ToString(),
+            "-o", "BatchMode=yes", "-o", "StrictHostKeyChecking=no", "-o", "UserKnownHostsFile=/dev/null", $"{TestServers.User}@{TestServers.Host}"]);
+        try
+        {
+            for (var i = 0; i < 100 && !await ListensAsync(port); i++) await Task.Delay(100);
+            await using var fs = await _servers.ConnectAsync(site);
+            Assert.True(fs.IsConnected);
+        }
+        finally
+        {
+            proxy.Kill();
+        }
+    }
+
+    private static async Task<bool> ListensAsync(int port)
+    {
+        using var client = new System.Net.Sockets.TcpClient();
+        try { await client.ConnectAsync(TestServers.Host, port); return true; }
+        catch (System.Net.Sockets.SocketException) { return false; }
+    }
+
+    [Fact]
     public async Task An_untrusted_ftps_certificate_is_refused_and_a_trusted_one_is_pinned()
     {
         var site = TestServers.Site(ProtocolKind.FtpsExplicit);
