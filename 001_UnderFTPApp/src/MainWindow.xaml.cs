@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
         // leaves everything unchanged.
         if (result is not (ContentDialogResult.Primary or ContentDialogResult.Secondary) || dialog.Result is null) return;
         var saved = dialog.Result;
-        await ViewModel.SaveSiteAsync(saved.Site, saved.Password, saved.Passphrase);
+        await ViewModel.SaveSiteAsync(saved.Site, saved.Password, saved.Passphrase, saved.ProxyPassword, saved.ClientCertificatePassword);
         RebuildSiteRows();
         if (connectAfterSave && dialog.ConnectAfterSave) await ConnectSiteAsync(saved.Site);
     }

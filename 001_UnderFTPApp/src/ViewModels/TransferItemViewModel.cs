@@ -87,13 +87,11 @@ public sealed partial class TransferItemViewModel : ObservableObject
         }
         StatusText = Format.TransferStateText(Model.State);
         DetailText = Model.Error ?? string.Empty;
-        // An error message alone does not raise the error flag; it needs a Failed or Error state
-        // too, so a leftover message on a resumed transfer still shows as detail without marking
-        // the row.
-        HasError = !string.IsNullOrEmpty(Model.Error) &&
-                   (Model.State == TransferState.Failed || Model.State == TransferState.Failed);
+        // An error message alone does not raise the error flag; it needs the Failed state too, so
+        // a leftover message on a resumed transfer still shows as detail without marking the row.
+        HasError = !string.IsNullOrEmpty(Model.Error) && Model.State == TransferState.Failed;
         CanPause = Model.State is TransferState.Queued or TransferState.Running;
-        CanResume = Model.State is TransferState.Paused or TransferState.Failed or TransferState.Canceled or TransferState.Failed;
+        CanResume = Model.State is TransferState.Paused or TransferState.Failed or TransferState.Canceled;
         CanCancel = Model.State is TransferState.Queued or TransferState.Running;
         // These two are computed from Model rather than stored, so they need explicit
         // notifications for bindings to update.

@@ -22,6 +22,8 @@ public sealed partial class DualPaneView : UserControl
         InitializeComponent();
         LocalPaneView.Initialize(viewModel.Local, isRemote: false, viewModel);
         RemotePaneView.Initialize(viewModel.Remote, isRemote: true, viewModel);
+        // The remote pane's "Connect..." button connects this tab's session.
+        RemotePaneView.EmptyActionRequested += async (_, _) => await ViewModel.ConnectAsync();
         // Captured after InitializeComponent, since the brush comes from the XAML theme resource.
         _dividerBrush = PaneDivider.Background;
     }
