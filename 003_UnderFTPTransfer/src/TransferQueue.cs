@@ -950,6 +950,9 @@ public sealed class TransferQueue : IAsyncDisposable
             await ReplaceRemoteAsync(fileSystem, uploadPath, target, token).ConfigureAwait(false);
         item.Transferred = localLength;
         await VerifyUploadAsync(item, fileSystem, settings, token).ConfigureAwait(false);
+        // The remote file takes the local file's time, so a later comparison finds them the same;
+        // a server that refuses keeps its own time.
+        await fileSystem.SetModifiedTimeAsync(target, File.GetLastWriteTimeUtc(item.LocalPath), token).ConfigureAwait(false);
         SetTerminal(item, TransferState.Completed, null);
     }
 
@@ -1015,6 +1018,9 @@ public sealed class TransferQueue : IAsyncDisposable
 
         item.Transferred = entry.Size;
         await VerifyDownloadAsync(item, fileSystem, settings, token).ConfigureAwait(false);
+        // The local copy takes the remote file's time when the server gave one; a time without a
+        // kind counts as UTC, as the comparison reads it.
+        if (entry.Modified is { } modified) File.SetLastWriteTimeUtc(targetPath, modified);
         SetTerminal(item, TransferState.Completed, null);
     }
 

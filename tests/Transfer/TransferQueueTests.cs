@@ -288,6 +288,31 @@ public sealed class TransferQueueTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_synced_folder_compares_the_same_afterwards_both_ways()
+    {
+        var site = await SavedSiteAsync(ProtocolKind.Sftp);
+        var old = new DateTime(2020, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        foreach (var name in new[] { "a.txt", "b.txt" }) File.SetLastWriteTimeUtc(LocalFile("sync/" + name, 10), old);
+        File.WriteAllText(Remote("r.txt"), "remote");
+        File.SetLastWriteTimeUtc(Remote("r.txt"), old);
+        var queue = await StartQueueAsync();
+        await using var fs = await _servers.ConnectAsync(site);
+        async Task<ComparisonResult> CompareAsync(SyncDirection direction) => DirectoryComparison.Compare(
+            DirectoryComparison.CollectLocal(_servers.Folder.File("sync")), await DirectoryComparison.CollectRemoteAsync(fs, _servers.RemoteFolder),
+            new ComparisonOptions { Direction = direction }, _servers.Folder.File("sync"), _servers.RemoteFolder);
+
+        foreach (var direction in new[] { SyncDirection.Upload, SyncDirection.Download })
+        {
+            var plan = TransferPlanner.CreateSyncPlan(await CompareAsync(direction), site, 1, _servers.Settings.Current);
+            Assert.Equal(direction == SyncDirection.Upload ? 2 : 1, plan.Transfers.Count);
+            await queue.EnqueueAsync(plan.Transfers);
+            foreach (var item in plan.Transfers) await WaitForStateAsync(item, TransferState.Completed);
+        }
+
+        Assert.All((await CompareAsync(SyncDirection.Upload)).Entries, e => Assert.Equal(ComparisonState.Same, e.State));
+    }
+
+    [Fact]
     public async Task Copies_server_to_server_directly_between_ftp_sites_and_relayed_otherwise()
     {
         var ftp = await SavedSiteAsync(ProtocolKind.Ftp);
