@@ -71,6 +71,20 @@ public sealed class CoreServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task An_upload_plan_leaves_out_what_the_site_skip_patterns_name()
+    {
+        var site = new SiteProfile { SkipPatterns = "*.tmp; .git" };
+        var folder = Directory.CreateDirectory(_folder.File("site")).FullName;
+        Directory.CreateDirectory(Path.Combine(folder, ".git"));
+        foreach (var name in new[] { "index.html", "app.js", "scratch.tmp", ".git/HEAD" })
+            File.WriteAllText(Path.Combine(folder, name), name);
+
+        var plan = await TransferPlanner.CreateUploadPlanAsync(site, [folder], "/r", 1);
+
+        Assert.Equal(["/r/site/app.js", "/r/site/index.html"], plan.Select(i => i.RemotePath).Order());
+    }
+
+    [Fact]
     public void BatchRename_previews_numbered_names_and_flags_clashes()
     {
         var preview = BatchRename.Preview(["a.jpg", "b.jpg", "c.txt"],

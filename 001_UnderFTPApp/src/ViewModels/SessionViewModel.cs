@@ -292,7 +292,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
         if (Remote.FileSystem is null || State != SessionState.Connected)
             throw new InvalidOperationException("Connect to the server before comparing folders.");
 
-        var filter = PathFilter.Parse(Site.SkipPatterns);
+        var filter = PathFilter.ParseSkipPatterns(Site.SkipPatterns);
         var local = DirectoryComparison.CollectLocal(Local.CurrentPath, filter,
             options.IncludeSubdirectories, cancellationToken);
         var remote = await DirectoryComparison.CollectRemoteAsync(Remote.FileSystem, Remote.CurrentPath, filter,

@@ -85,10 +85,19 @@ public sealed class PathFilter
         return "^" + escaped + "$";
     }
 
+    /// <summary>A site's skip patterns: every pattern, with or without '!', excludes what it matches.</summary>
+    public static PathFilter ParseSkipPatterns(string? patterns)
+    {
+        var filter = Parse(patterns);
+        filter._exclude.AddRange(filter._include);
+        filter._include.Clear();
+        return filter;
+    }
+
     public static bool ShouldSkip(SiteProfile site, string relativePath, string name)
     {
         // The site's patterns are parsed again on every call.
-        var filter = Parse(site.SkipPatterns, regex: false);
+        var filter = ParseSkipPatterns(site.SkipPatterns);
         return !filter.Allows(name, relativePath);
     }
 

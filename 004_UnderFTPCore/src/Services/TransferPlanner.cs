@@ -15,7 +15,7 @@ public static class TransferPlanner
         {
             var items = new List<TransferItem>();
             var order = startOrder;
-            var filter = PathFilter.Parse(site.SkipPatterns);
+            var filter = PathFilter.ParseSkipPatterns(site.SkipPatterns);
 
             foreach (var path in localPaths)
             {
@@ -43,7 +43,9 @@ public static class TransferPlanner
                     cancellationToken.ThrowIfCancellationRequested();
 
                     var relativePath = Path.GetRelativePath(directory.FullName, file.FullName).Replace('\\', '/');
-                    if (!filter.Allows(file.Name, relativePath))
+                    // A skipped folder skips what is under it, as in download plans.
+                    var parts = relativePath.Split('/');
+                    if (Enumerable.Range(1, parts.Length).Any(n => !filter.Allows(parts[n - 1], string.Join('/', parts.Take(n)))))
                     {
                         continue;
                     }
@@ -105,7 +107,7 @@ public static class TransferPlanner
     {
         var items = new List<TransferItem>();
         var order = startOrder;
-        var filter = PathFilter.Parse(site.SkipPatterns);
+        var filter = PathFilter.ParseSkipPatterns(site.SkipPatterns);
         Directory.CreateDirectory(localDirectory);
 
         foreach (var entry in remoteEntries)
@@ -175,7 +177,7 @@ public static class TransferPlanner
     {
         var items = new List<TransferItem>();
         var order = startOrder;
-        var filter = PathFilter.Parse(sourceSite.SkipPatterns);
+        var filter = PathFilter.ParseSkipPatterns(sourceSite.SkipPatterns);
         var destinationRoot = RemotePath.Normalize(destinationDirectory);
 
         foreach (var entry in sourceEntries)
