@@ -307,20 +307,13 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                // Read can return 0 while the shell is idle; the connection state then decides
-                // whether to stop or keep polling.
+                // Read blocks while the shell is idle and returns 0 only once the channel has
+                // closed, for example after exit.
                 var count = stream.Read(buffer, 0, buffer.Length);
                 if (count <= 0)
                 {
-                    if (!client.IsConnected)
-                    {
-                        closeReason ??= "The SSH connection was closed.";
-                        break;
-                    }
-
-                    // A short pause keeps the idle loop from spinning the CPU.
-                    Thread.Sleep(20);
-                    continue;
+                    closeReason = client.IsConnected ? null : "The SSH connection was closed.";
+                    break;
                 }
 
                 // Each chunk is decoded on its own and delivered to handlers on the read thread.
@@ -343,9 +336,11 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
         }
         finally
         {
-            // Closed is raised only for endings not requested through DisconnectAsync.
+            // Closed is raised only for endings not requested through DisconnectAsync; the ended
+            // shell's connection is let go first, so IsConnected is false and Connect opens anew.
             if (!cancellationToken.IsCancellationRequested)
             {
+                _ = DisconnectAsync();
                 Closed?.Invoke(this, new TerminalClosedEventArgs(closeReason ?? "The SSH shell ended."));
             }
         }

@@ -215,11 +215,13 @@ public sealed class RemoteFileSystemTests : IDisposable
     }
 
     [Fact]
-    public async Task Terminal_runs_a_command_and_is_interrupted()
+    public async Task Terminal_runs_a_command_is_interrupted_and_ends_on_exit()
     {
         await using var terminal = _servers.Factory.CreateTerminal(TestServers.Site(ProtocolKind.Sftp));
         var output = new StringBuilder();
+        var closed = new TaskCompletionSource();
         terminal.OutputReceived += (_, e) => { lock (output) output.Append(e.Text); };
+        terminal.Closed += (_, _) => closed.TrySetResult();
         await terminal.ConnectAsync();
 
         await terminal.SendAsync("echo sum-$((6*7))\r");
@@ -230,6 +232,10 @@ public sealed class RemoteFileSystemTests : IDisposable
         await terminal.SendAsync("echo after-$((1+1))\r");
         await WaitForAsync(output, "after-2");
         Assert.DoesNotContain("slept-5", output.ToString());
+
+        await terminal.SendAsync("exit\r");
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(terminal.IsConnected);
 
         Assert.Throws<InvalidOperationException>(() => _servers.Factory.CreateTerminal(TestServers.Site(ProtocolKind.Ftp)));
     }
