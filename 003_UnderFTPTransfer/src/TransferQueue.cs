@@ -692,8 +692,12 @@ public sealed class TransferQueue : IAsyncDisposable
             lock (_gate)
             {
                 item.RetryCount = attempt;
-                item.LastAttemptUtc = DateTime.UtcNow;
+                item.LastAttemptUtc = item.LastProgressUtc = DateTime.UtcNow;
+                // A retry runs again as Running, so progress, the stall check, Pause and Cancel reach it.
+                item.State = TransferState.Running;
+                item.Error = null;
             }
+            ItemUpdated?.Invoke(this, item);
             _logger.Info($"Transfer attempt {attempt}/{maxRetries + 1}: {item.FileName}");
             try
             {
@@ -722,15 +726,19 @@ public sealed class TransferQueue : IAsyncDisposable
                     Wake();
                     return;
                 }
-                // A stall reset retries like any other error. The retry goes back through the loop
-                // with the same token, but the watchdog has already canceled that source, so the
-                // next attempt is likely to be canceled again. In that case it ends up as
-                // Canceled, not Failed.
+                // A stall reset retries like any other error, under a new source in place of the
+                // one that the watchdog canceled.
                 if (_stalled.Remove(id))
                 {
                     if (attempt <= maxRetries)
                     {
-                        lock (_gate) { item.State = TransferState.Retrying; item.Error = "Stalled; retrying"; }
+                        lock (_gate)
+                        {
+                            item.State = TransferState.Retrying;
+                            item.Error = "Stalled; retrying";
+                            var source = _activeTokens[id] = new CancellationTokenSource();
+                            token = source.Token;
+                        }
                         ItemUpdated?.Invoke(this, item);
                         try { await Task.Delay(RetryDelay(attempt), token).ConfigureAwait(false); } catch (OperationCanceledException) { }
                         continue;
@@ -762,8 +770,7 @@ public sealed class TransferQueue : IAsyncDisposable
             catch (Exception ex)
             {
                 // Errors that are not fatal are retried with a growing delay while attempts
-                // remain. The finally block below takes the job out of _activeTokens before the
-                // next attempt, so the scheduler may count it as free during the wait.
+                // remain. The job keeps its place in _activeTokens, and so its slot, during the wait.
                 if (attempt > maxRetries)
                 {
                     _logger.Error($"Transfer failed after {attempt} attempts: {item.FileName}", ex);
@@ -802,9 +809,8 @@ public sealed class TransferQueue : IAsyncDisposable
             }
             finally
             {
-                lock (_gate) { _activeTokens.Remove(id); }
                 CheckIdle();
-                // The freed slot goes to the next queued job.
+                // A freed slot goes to the next queued job.
                 Wake();
             }
         }

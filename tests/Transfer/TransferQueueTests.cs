@@ -244,6 +244,28 @@ public sealed class TransferQueueTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_retried_transfer_runs_again_and_holds_its_slot_while_it_waits()
+    {
+        var site = await SavedSiteAsync(ProtocolKind.Sftp);
+        var queue = await StartQueueAsync(s => { s.MaxConcurrentTransfers = 1; s.RetryDelaySeconds = 1; s.MaxRetries = 3; });
+        var locked = Directory.CreateDirectory(Remote("locked")).FullName;
+        File.SetUnixFileMode(locked, (UnixFileMode)0b101_101_101);
+        var items = await TransferPlanner.CreateUploadPlanAsync(site, [LocalFile("a.txt", 10)], locked, 1, _servers.Settings.Current);
+        var other = await TransferPlanner.CreateUploadPlanAsync(site, [LocalFile("b.txt", 10)], _servers.RemoteFolder, 2, _servers.Settings.Current);
+        var seen = new List<(TransferState, int)>();
+        queue.ItemUpdated += (_, item) => { lock (seen) if (item.Id == items[0].Id) seen.Add((item.State, item.RetryCount)); };
+        await queue.EnqueueAsync([.. items, .. other]);
+
+        await WaitForStateAsync(items[0], TransferState.Retrying);
+        File.SetUnixFileMode(locked, (UnixFileMode)0b111_111_111);
+        await WaitForStateAsync(items[0], TransferState.Completed);
+        await WaitForStateAsync(other[0], TransferState.Completed);
+
+        lock (seen) Assert.Contains((TransferState.Running, 2), seen);
+        Assert.True(other[0].StartedUtc >= items[0].CompletedUtc);
+    }
+
+    [Fact]
     public async Task Starts_items_by_priority_then_by_their_order()
     {
         var site = await SavedSiteAsync(ProtocolKind.Sftp);
