@@ -87,6 +87,7 @@ namespace UnderFTP.App.ViewModels
         [NotifyPropertyChangedFor(nameof(CanConnect))]
         [NotifyPropertyChangedFor(nameof(CanDisconnect))]
         [NotifyPropertyChangedFor(nameof(StateBadge))]
+        [NotifyPropertyChangedFor(nameof(TabStatusGlyph))]
         private SessionState state = SessionState.Disconnected;
 
         [ObservableProperty]
@@ -183,12 +184,12 @@ namespace UnderFTP.App.ViewModels
                     // one reported.
                     if (source is not null)
                     {
-                        try { await source.DisposeAsync().ConfigureAwait(false); } catch { }
+                        try { await source.DisposeAsync().ConfigureAwait(true); } catch { }
                     }
 
                     if (destination is not null)
                     {
-                        try { await destination.DisposeAsync().ConfigureAwait(false); } catch { }
+                        try { await destination.DisposeAsync().ConfigureAwait(true); } catch { }
                     }
 
                     Source.Detach();
@@ -230,10 +231,8 @@ namespace UnderFTP.App.ViewModels
                 State = SessionState.Disconnecting;
                 StatusText = "Disconnecting…";
                 IsBusy = true;
-                // ConfigureAwait(false) here means the detach and state updates that follow may
-                // run off the UI thread.
-                await CloseAsync(Source).ConfigureAwait(false);
-                await CloseAsync(Destination).ConfigureAwait(false);
+                await CloseAsync(Source).ConfigureAwait(true);
+                await CloseAsync(Destination).ConfigureAwait(true);
                 Source.Detach();
                 Destination.Detach();
                 State = SessionState.Disconnected;

@@ -47,7 +47,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
     public RemotePaneViewModel Remote { get; }
     public string Title => Site.Name;
     public string ProtocolLabel => Site.Protocol.DisplayName();
-    public bool SupportsTerminal => Site.Protocol == ProtocolKind.Sftp;
+    public bool SupportsTerminal => Site.Protocol.UsesSsh();
     public string Subtitle => string.IsNullOrWhiteSpace(Site.Username) ? Site.Endpoint : $"{Site.Username}@{Site.Endpoint}";
     public string ConnectionGlyph => Site.Protocol.ShortName() == "SFTP" ? "\uE72E" : "\uE774";
     public override string ToString() => Title;
@@ -145,7 +145,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
                 // A half-opened handle is disposed and the pane detached, so a failed attempt
                 // leaves no connection behind. Errors from dispose are swallowed so that the
                 // original message is the one shown.
-                if (fs is not null) { try { await fs.DisposeAsync().ConfigureAwait(false); } catch { } }
+                if (fs is not null) { try { await fs.DisposeAsync().ConfigureAwait(true); } catch { } }
                 Remote.Detach();
                 State = SessionState.Error;
                 StatusText = "Connection failed";
@@ -192,14 +192,14 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
             var fs = Remote.FileSystem;
             try
             {
-                if (fs is not null) await fs.DisconnectAsync().ConfigureAwait(false);
+                if (fs is not null) await fs.DisconnectAsync().ConfigureAwait(true);
             }
             catch (Exception ex) { _logger.Warn($"Disconnect warning for {Site.Name}: {ex.Message}"); }
             finally
             {
                 // Dispose and detach run even when DisconnectAsync throws. The session always ends
                 // Disconnected, never stuck in Disconnecting.
-                if (fs is not null) { try { await fs.DisposeAsync().ConfigureAwait(false); } catch { } }
+                if (fs is not null) { try { await fs.DisposeAsync().ConfigureAwait(true); } catch { } }
                 Remote.Detach();
                 State = SessionState.Disconnected;
                 StatusText = "Disconnected";
@@ -686,7 +686,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
         if (Remote.FileSystem is null || State != SessionState.Connected || entries.Count == 0) return;
 
         var preview = BatchRename.Preview(entries.Select(entry => entry.Name).ToList(), options,
-            Remote.Entries.Select(entry => entry.Name).ToList());
+            Remote.Entries.Select(entry => entry.Name).Except(entries.Select(entry => entry.Name)).ToList());
         if (!preview.CanApply)
         {
             await _dialogs.ShowMessageAsync("Nothing to rename",

@@ -43,6 +43,7 @@ public sealed partial class FilePaneView : UserControl
     /// </summary>
     private bool _syncingHiddenToggle;
     private bool _compactLayout;
+    private bool _attached;
     private EventHandler<AppSettings>? _settingsChangedHandler;
 
     public FilePaneView()
@@ -79,19 +80,8 @@ public sealed partial class FilePaneView : UserControl
         AutomationProperties.SetAutomationId(BreadcrumbScroll, isRemote ? "RemoteBreadcrumbPath" : "LocalBreadcrumbPath");
         AutomationProperties.SetAutomationId(BookmarksButton, isRemote ? "RemoteBookmarksButton" : "LocalBookmarksButton");
         AutomationProperties.SetAutomationId(HiddenFilesToggleButton, isRemote ? "RemoteHiddenFilesToggleButton" : "LocalHiddenFilesToggleButton");
-        // The flag brackets the programmatic write so the Click handler treats it as a sync, not a
-        // user choice.
-        _syncingHiddenToggle = true;
-        HiddenFilesToggleButton.IsChecked = viewModel.ShowHidden;
-        _syncingHiddenToggle = false;
-        viewModel.PropertyChanged += OnPanePropertyChanged;
-        // The handler is kept in a field so OnPaneUnloaded can unsubscribe the same delegate from
-        // the long-lived main view model.
-        if (App.Services?.Main is { } mainViewModel)
-        {
-            _settingsChangedHandler = OnSharedSettingsChanged;
-            mainViewModel.SettingsChanged += _settingsChangedHandler;
-        }
+        // A tab that is selected again loads its content again, so the pane attaches then too.
+        Loaded += (_, _) => Attach();
         Unloaded += OnPaneUnloaded;
         // Re-evaluates the x:Bind expressions now that ViewModel is set. Without this, one-time
         // bindings such as Title and Entries would stay on the null view model.
@@ -99,8 +89,35 @@ public sealed partial class FilePaneView : UserControl
         // The menu is built once, so a session attached later won't add the transfer or remote
         // items.
         ItemsList.ContextFlyout = BuildContextMenu();
-        RebuildBreadcrumbs();
+        Attach();
         UpdateCompactLayout();
+    }
+
+    /// <summary>
+    /// Subscribes to the pane and the shared settings, at most once while the view is in the tree,
+    /// and brings the toggle and the breadcrumb up to date with what changed while it was not.
+    /// </summary>
+    private void Attach()
+    {
+        if (_attached || _viewModel is null)
+            return;
+        _attached = true;
+        _viewModel.PropertyChanged += OnPanePropertyChanged;
+        // The handler is kept in a field so OnPaneUnloaded can unsubscribe the same delegate from
+        // the long-lived main view model.
+        if (App.Services?.Main is { } mainViewModel)
+        {
+            _settingsChangedHandler = OnSharedSettingsChanged;
+            mainViewModel.SettingsChanged += _settingsChangedHandler;
+            if (mainViewModel.Settings.ShowHiddenFiles != _viewModel.ShowHidden)
+                OnSharedSettingsChanged(this, mainViewModel.Settings);
+        }
+        // The flag brackets the programmatic write so the Click handler treats it as a sync, not a
+        // user choice.
+        _syncingHiddenToggle = true;
+        HiddenFilesToggleButton.IsChecked = _viewModel.ShowHidden;
+        _syncingHiddenToggle = false;
+        RebuildBreadcrumbs();
     }
 
     private void UpdateCompactLayout()
@@ -126,7 +143,7 @@ public sealed partial class FilePaneView : UserControl
 
     /// <summary>
     /// Unsubscribes both events so the view model and the main view model don't keep this view
-    /// alive after it leaves the tree.
+    /// alive after it leaves the tree; Attach subscribes again when it is loaded again.
     /// </summary>
     private void OnPaneUnloaded(object sender, RoutedEventArgs e)
     {
@@ -135,6 +152,7 @@ public sealed partial class FilePaneView : UserControl
         if (_settingsChangedHandler is not null && App.Services?.Main is { } mainViewModel)
             mainViewModel.SettingsChanged -= _settingsChangedHandler;
         _settingsChangedHandler = null;
+        _attached = false;
     }
 
     private void OnPanePropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -825,7 +843,8 @@ public sealed partial class FilePaneView : UserControl
     private async Task ShowBatchRenameAsync(List<FileEntry> entries)
     {
         if (!_isRemote || _session is null || _viewModel is null || entries.Count == 0) return;
-        var existingNames = _viewModel.Entries.Select(entry => entry.Name).ToList();
+        // The selected names are part of the batch, not names that a new one could clash with.
+        var existingNames = _viewModel.Entries.Select(entry => entry.Name).Except(entries.Select(entry => entry.Name)).ToList();
         var dialog = new BatchRenameDialog(entries, existingNames) { XamlRoot = XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary)
             return;

@@ -22,6 +22,13 @@ public sealed partial class TerminalView : UserControl
         // Detaches on Unloaded so the view model's event no longer keeps this view alive or
         // focuses a removed box.
         Unloaded += (_, _) => ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        // A tab that is selected again loads its content again; removing first keeps it to one
+        // subscription.
+        Loaded += (_, _) =>
+        {
+            ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+        };
     }
 
     public TerminalSessionViewModel ViewModel { get; }
