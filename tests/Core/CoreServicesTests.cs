@@ -96,6 +96,8 @@ public sealed class CoreServicesTests : IDisposable
 
         var duplicates = BatchRename.Preview(["a.jpg", "b.jpg"], new BatchRenameOptions(Pattern: "same"));
         Assert.All(duplicates.Rows, r => Assert.Equal("Duplicate name", r.Error));
+        var ontoKept = BatchRename.Preview(["a.jpg", "b.jpg"], new BatchRenameOptions(Find: "a", Replace: "b"));
+        Assert.Equal(("Duplicate name", false), (ontoKept.Rows[0].Error, ontoKept.CanApply));
         Assert.NotNull(BatchRename.Validate("a/b"));
     }
 

@@ -19,5 +19,6 @@ public class PosixListingParserTests
         Assert.Equal("/home/b file.txt", entries[1].FullPath);
         Assert.Equal(12, entries[1].Size);
         Assert.True(entries[2].IsLink);
+        Assert.Equal(new DateTime(2024, 12, 20, 10, 0, 0), PosixListingParser.ParseModified("Dec", "20", "10:00", new DateTime(2025, 1, 5)));
     }
 }

@@ -81,6 +81,7 @@ public sealed class RemoteServicesTests : IAsyncLifetime
     {
         var remote = await DirectoryComparison.CollectRemoteAsync(_fs, Root + "/src", PathFilter.Parse("!*.log"));
         Assert.Equal(["a.txt", "sub", "sub/c.txt"], remote.Select(e => e.RelativePath).Order());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DirectoryComparison.CollectRemoteAsync(_fs, Root + "/src", cancellationToken: new CancellationToken(true)));
 
         await RemoteFileOperations.DeleteRecursiveAsync(_fs, await EntryAsync("src"));
         Assert.False(Directory.Exists(Path.Combine(Root, "src")));

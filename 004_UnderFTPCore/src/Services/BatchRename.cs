@@ -106,12 +106,14 @@ public static class BatchRename
             rows.Add(new BatchRenameRow(original, produced, error));
         }
 
-        // Second pass: duplicates inside the batch. Rows that keep their name are left out of the count.
+        // Second pass: duplicates inside the batch. Rows that keep their name are left out of the
+        // count, but their names stay taken, so no other row may be renamed onto one of them.
+        var kept = rows.Where(row => !row.ChangesName).Select(row => row.OriginalName).ToHashSet(comparer);
         foreach (var group in rows.Where(row => row.Error is null && row.ChangesName).GroupBy(row => row.NewName, comparer))
         {
             // Only changed, otherwise valid rows are grouped, so two files that both keep their
             // name never count as duplicates.
-            if (group.Count() <= 1) continue;
+            if (group.Count() <= 1 && !kept.Contains(group.Key)) continue;
             foreach (var row in group.ToList())
             {
                 // Records compare by value, so IndexOf finds the first equal row. A row here has a

@@ -114,10 +114,11 @@ public static class DirectoryComparison
             {
                 children = await fileSystem.ListAsync(remoteDirectory, cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 // The original exception is wrapped, not swallowed, so one unreadable subfolder
                 // fails the whole remote collection rather than making its contents look deleted.
+                // A cancel passes through as it is.
                 throw new IOException(
                     $"Could not list remote folder '{remoteDirectory}': {exception.Message}", exception);
             }
@@ -307,7 +308,7 @@ public static class DirectoryComparison
         return relative == "." ? string.Empty : relative;
     }
 
-    private static bool IsSingleSegment(string? name)
+    internal static bool IsSingleSegment(string? name)
         => !string.IsNullOrEmpty(name)
             && name is not "." and not ".."
             && name.IndexOfAny(['/', '\\']) < 0

@@ -136,11 +136,12 @@ public static class PosixListingParser
         }
 
         int year, hour = 0, minute = 0;
-        // A row with a time carries no year, so the year of now is used. A row with a year gets
+        // A row with a time carries no year and lies within the last months, so the year of now
+        // is used, or the year before for a month later than now's. A row with a year gets
         // midnight.
         if (stamp.Contains(':', StringComparison.Ordinal))
         {
-            year = now.Year;
+            year = monthIndex + 1 > now.Month ? now.Year - 1 : now.Year;
             var time = stamp.Split(':');
             if (time.Length != 2
                 || !int.TryParse(time[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out hour)

@@ -204,9 +204,9 @@ public static class RemoteCopy {
                 skipped += copy.Skipped;
                 copiedBytes += copy.BytesCopied;
                 warnings.AddRange(copy.Warnings);
-                // The source is deleted only when nothing was skipped and something was copied, so
-                // a partial copy never loses the original.
-                if (copy.Skipped == 0 && copy.Completed > 0) {
+                // The source is deleted only when nothing was skipped, so a partial copy never
+                // loses the original; a failed copy has already thrown. An empty folder moves too.
+                if (copy.Skipped == 0) {
                     await RemoteFileOperations.DeleteRecursiveAsync(fileSystem, source, cancellationToken).ConfigureAwait(false);
                 } else if (copy.Skipped > 0) {
                     warnings.Add($"Left {source.FullPath} in place because part of the copy was skipped.");

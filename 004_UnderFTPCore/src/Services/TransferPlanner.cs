@@ -113,7 +113,8 @@ public static class TransferPlanner
         foreach (var entry in remoteEntries)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (!filter.Allows(entry.Name, null))
+            // A listed name is one path segment; anything else cannot map under the chosen folder.
+            if (!DirectoryComparison.IsSingleSegment(entry.Name) || !filter.Allows(entry.Name, null))
             {
                 continue;
             }
@@ -139,7 +140,7 @@ public static class TransferPlanner
             {
                 children = await fileSystem.ListAsync(directory.FullPath, cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 throw new IOException($"Could not list remote folder '{directory.FullPath}': {exception.Message}", exception);
             }
@@ -147,7 +148,7 @@ public static class TransferPlanner
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var childRelative = relative.Length == 0 ? child.Name : relative + "/" + child.Name;
-                if (!filter.Allows(child.Name, childRelative))
+                if (!DirectoryComparison.IsSingleSegment(child.Name) || !filter.Allows(child.Name, childRelative))
                 {
                     continue;
                 }
@@ -183,7 +184,7 @@ public static class TransferPlanner
         foreach (var entry in sourceEntries)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (!filter.Allows(entry.Name, null))
+            if (!DirectoryComparison.IsSingleSegment(entry.Name) || !filter.Allows(entry.Name, null))
             {
                 continue;
             }
@@ -215,7 +216,7 @@ public static class TransferPlanner
             {
                 children = await sourceFileSystem.ListAsync(directory.FullPath, cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 throw new IOException(
                     $"Could not list remote source folder '{directory.FullPath}': {exception.Message}",
@@ -226,7 +227,7 @@ public static class TransferPlanner
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var childRelative = relative.Length == 0 ? child.Name : relative + "/" + child.Name;
-                if (!filter.Allows(child.Name, childRelative))
+                if (!DirectoryComparison.IsSingleSegment(child.Name) || !filter.Allows(child.Name, childRelative))
                 {
                     continue;
                 }

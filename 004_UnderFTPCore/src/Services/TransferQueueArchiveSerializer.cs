@@ -29,12 +29,8 @@ public static class TransferQueueArchiveSerializer
             await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        if (File.Exists(path))
-        {
-            File.Delete(path);
-        }
-
-        File.Move(temporary, path);
+        // The move replaces the saved file in one step, so it is never missing.
+        File.Move(temporary, path, overwrite: true);
     }
     public static async Task<TransferQueueArchive> LoadAsync(string path, CancellationToken cancellationToken = default)
     {
