@@ -373,8 +373,9 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
     {
         var client = EnsureConnected();
         // Zero-byte creation through the data channel avoids routing it through a temporary local path.
-        await using var stream = await client.OpenWrite(RemotePath.Normalize(path), FtpDataType.Binary, 0L, cancellationToken).ConfigureAwait(false);
-        await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+        // The data stream is closed before the completion reply is read.
+        await using (var stream = await client.OpenWrite(RemotePath.Normalize(path), FtpDataType.Binary, 0L, cancellationToken).ConfigureAwait(false))
+            await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         var reply = await client.GetReply(cancellationToken).ConfigureAwait(false);
         if (!reply.Success)
             throw new IOException($"FTP could not create '{path}': {reply.Message}");

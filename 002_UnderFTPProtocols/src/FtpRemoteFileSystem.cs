@@ -369,6 +369,11 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             resumeOffset = 0;
         }
         var normalizedRemotePath = RemotePath.Normalize(remotePath);
+        // The remote file is opened first, so a missing or unreadable one leaves the local file as
+        // it was.
+        await using var input = await client
+            .OpenRead(normalizedRemotePath, FtpDataType.Binary, resumeOffset, checkIfFileExists: true, token: cancellationToken)
+            .ConfigureAwait(false);
         // Resuming opens the existing file, so a missing local file makes the open throw; a fresh
         // download creates or truncates it.
         var localMode = resumeOffset > 0 ? FileMode.Open : FileMode.Create;
@@ -392,9 +397,6 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             output.Seek(resumeOffset, SeekOrigin.Begin);
         }
 
-        await using var input = await client
-            .OpenRead(normalizedRemotePath, FtpDataType.Binary, resumeOffset, checkIfFileExists: true, token: cancellationToken)
-            .ConfigureAwait(false);
         var buffer = new byte[1024 * 1024];
         // Progress values are absolute byte counts including the resumed part, so resuming at 800
         // and reading 200 bytes reports 1000.

@@ -84,7 +84,9 @@ internal sealed class ScpRemoteFileSystem : IRemoteFileSystem
             Directory.CreateDirectory(directory);
         }
 
-        await using var output = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        // The file is cut to what was written only after the download, so a missing or unreadable
+        // remote file leaves the local one as it was.
+        await using var output = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
         await RunAsync(client =>
         {
             EventHandler<Renci.SshNet.Common.ScpDownloadEventArgs> report = (_, e) =>
@@ -96,6 +98,7 @@ internal sealed class ScpRemoteFileSystem : IRemoteFileSystem
             try { client.Download(RemotePath.Normalize(remotePath), output); }
             finally { client.Downloading -= report; }
         }, cancellationToken).ConfigureAwait(false);
+        output.SetLength(output.Position);
     }
 
     public async Task UploadAsync(string localPath, string remotePath, long resumeOffset, IProgress<long>? progress, CancellationToken cancellationToken = default)

@@ -358,7 +358,9 @@ public sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
             resumeOffset = 0;
         }
 
-        // Open local stream first; if resuming, keep existing bytes.
+        // The remote file is opened first, so a missing or unreadable one leaves the local file as
+        // it was; if resuming, keep existing bytes.
+        using var input = client.OpenRead(RemotePath.Normalize(remotePath));
         await using var output = new FileStream(
             localPath,
             resumeOffset > 0 ? FileMode.Open : FileMode.Create,
@@ -381,7 +383,6 @@ public sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
             output.Seek(resumeOffset, SeekOrigin.Begin);
         }
 
-        using var input = client.OpenRead(RemotePath.Normalize(remotePath));
         if (resumeOffset > 0)
         {
             // The remote read position moves to the same offset, so both streams stay aligned byte

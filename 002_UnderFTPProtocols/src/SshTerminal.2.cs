@@ -232,6 +232,9 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
 
     public async Task ResizeAsync(int columns, int rows, CancellationToken cancellationToken = default)
     {
+        // The size is kept for the next shell, even while disconnected.
+        _columns = columns;
+        _rows = rows;
         if (!IsConnected)
         {
             return;
@@ -246,6 +249,8 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
     private void ReadLoop(ShellStream stream, SshClient client, CancellationToken cancellationToken)
     {
         var buffer = new byte[OutputBufferSize];
+        var decoder = System.Text.Encoding.UTF8.GetDecoder();
+        var characters = new char[System.Text.Encoding.UTF8.GetMaxCharCount(OutputBufferSize)];
         string? endReason = null;
         try
         {
@@ -268,9 +273,9 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
                     continue;
                 }
 
-                // Each chunk is decoded on its own, so a multi-byte UTF-8 character split across
-                // reads is decoded as two broken pieces.
-                var text = System.Text.Encoding.UTF8.GetString(buffer, 0, count);
+                // One decoder serves the whole stream, so a multi-byte UTF-8 character split across
+                // reads is kept until its last byte arrives.
+                var text = new string(characters, 0, decoder.GetChars(buffer, 0, count, characters, 0));
                 OutputReceived?.Invoke(this, new TerminalOutputEventArgs(text));
             }
         }

@@ -281,7 +281,7 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
         // stored defaults or the server.
         if (columns < 20 || rows < 5)
         {
-            throw new ArgumentOutOfRangeException("The terminal must be at least 20 columns by 5 rows.");
+            throw new ArgumentOutOfRangeException(columns < 20 ? nameof(columns) : nameof(rows), "The terminal must be at least 20 columns by 5 rows.");
         }
 
         ShellStream? stream;
@@ -302,6 +302,8 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
     private void ReadLoop(ShellStream stream, SshClient client, CancellationToken cancellationToken)
     {
         var buffer = new byte[OutputBufferSize];
+        var decoder = Encoding.UTF8.GetDecoder();
+        var characters = new char[Encoding.UTF8.GetMaxCharCount(OutputBufferSize)];
         string? closeReason = null;
         try
         {
@@ -316,8 +318,9 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
                     break;
                 }
 
-                // Each chunk is decoded on its own and delivered to handlers on the read thread.
-                var chunk = Encoding.UTF8.GetString(buffer, 0, count);
+                // One decoder serves the whole stream, so a character split across two reads is
+                // kept until its last byte arrives; chunks go to handlers on the read thread.
+                var chunk = new string(characters, 0, decoder.GetChars(buffer, 0, count, characters, 0));
                 OutputReceived?.Invoke(this, new TerminalOutputEventArgs(chunk));
             }
         }

@@ -69,6 +69,8 @@ public sealed class RemoteFileSystemTests : IDisposable
         Assert.Equal(data, File.ReadAllBytes(back));
         Assert.Equal(data.Length, uploaded.Last);
         Assert.Equal(data.Length, downloaded.Last);
+        await Assert.ThrowsAnyAsync<Exception>(() => fs.DownloadAsync(_servers.RemoteFolder + "/missing.bin", back, 0, null));
+        Assert.Equal(data, File.ReadAllBytes(back));
     }
 
     [Theory, MemberData(nameof(Protocols))]
@@ -232,6 +234,8 @@ public sealed class RemoteFileSystemTests : IDisposable
         await terminal.SendAsync("echo after-$((1+1))\r");
         await WaitForAsync(output, "after-2");
         Assert.DoesNotContain("slept-5", output.ToString());
+        await terminal.SendAsync("printf 'x\\303'; sleep 0.5; printf '\\251y\\n'\r");
+        await WaitForAsync(output, "xéy");
 
         await terminal.SendAsync("exit\r");
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
