@@ -41,6 +41,7 @@ public sealed partial class MainWindow : Window
     private bool _sidebarCollapsed;
     private bool _transfersInitialized;
     private bool _lastUse24Hour;
+    private bool _lastTransfersCollapsed;
 
     public ObservableCollection<object> SiteRows { get; } = new();
 
@@ -183,8 +184,12 @@ public sealed partial class MainWindow : Window
             _sidebarWidth = settings.SidebarWidth;
             ApplySidebarState();
         }
-        if (settings.TransfersCollapsed != TransfersView.IsCollapsed)
+        // Only a change of the setting is applied, so a queue opened for a new transfer stays open.
+        if (settings.TransfersCollapsed != _lastTransfersCollapsed)
+        {
+            _lastTransfersCollapsed = settings.TransfersCollapsed;
             ApplyTransfersState(settings.TransfersCollapsed, fromUser: false);
+        }
         if (settings.Use24HourClock != _lastUse24Hour)
         {
             _lastUse24Hour = settings.Use24HourClock;
@@ -345,6 +350,7 @@ public sealed partial class MainWindow : Window
         _sidebarWidth = Math.Clamp(ViewModel.Settings.SidebarWidth, 200, 460);
         _sidebarCollapsed = ViewModel.Settings.SidebarCollapsed;
         ApplySidebarState();
+        _lastTransfersCollapsed = ViewModel.Settings.TransfersCollapsed;
         ApplyTransfersState(ViewModel.Settings.TransfersCollapsed, fromUser: false);
         // Set only after the saved layout is applied. Until then OnTransferViewModelChanged
         // ignores ItemCount changes.
@@ -439,7 +445,7 @@ public sealed partial class MainWindow : Window
             // The container and the list are both selected, so SelectionChanged updates
             // ViewModel.SelectedSite before the menu acts.
             item.IsSelected = true;
-            SiteList.SelectedItem = item;
+            SiteList.SelectedItem = SiteList.ItemFromContainer(item);
         }
     }
 

@@ -304,10 +304,10 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
             dialog.RequestedTheme = DialogTheme.Current;
             var shown = dialog;
 
-            // If the token is cancelled while the dialog is open, Hide closes it, ShowAsync
-            // returns a non-Primary result, and null is returned; the registration is disposed
-            // when the callback finishes.
-            using var registration = cancellationToken.Register(shown.Hide);
+            // If the token is cancelled while the dialog is open, Hide closes it on the dialog's UI
+            // thread, whatever thread cancels, ShowAsync returns a non-Primary result, and null is
+            // returned; the registration is disposed when the callback finishes.
+            using var registration = cancellationToken.Register(() => shown.DispatcherQueue.TryEnqueue(shown.Hide));
             shown.Opened += (_, _) => firstInput?.Focus(FocusState.Programmatic);
             // Readers run only after the dialog closes with Continue, so they capture whatever the
             // user typed at that moment.

@@ -160,8 +160,8 @@ public abstract partial class FilePaneViewModel : ObservableObject
         catch (Exception ex)
         {
             // On failure the previous entries and path stay as they were and only the message is
-            // shown.
-            ErrorMessage = ex.Message;
+            // shown, unless a newer navigation has replaced this one.
+            if (!cts.IsCancellationRequested) ErrorMessage = ex.Message;
         }
         finally
         {

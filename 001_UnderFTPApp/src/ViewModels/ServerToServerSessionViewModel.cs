@@ -470,10 +470,13 @@ namespace UnderFTP.App.ViewModels
         }
 
         /// <summary>
-        /// Disconnect errors are ignored so the gate is always disposed.
+        /// Disconnect errors are ignored so the gate is always disposed. A connect or disconnect
+        /// that is still running is waited for first, so its connections are closed here.
         /// </summary>
         public async ValueTask DisposeAsync()
         {
+            await _connectionGate.WaitAsync().ConfigureAwait(true);
+            _connectionGate.Release();
             try
             {
                 await DisconnectAsync().ConfigureAwait(false);

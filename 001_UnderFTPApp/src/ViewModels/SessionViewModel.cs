@@ -557,7 +557,12 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
     {
         if (Remote.FileSystem is null || State != SessionState.Connected) return;
         var path = RemotePath.Combine(Remote.CurrentPath, name);
-        try { await Remote.FileSystem.CreateFileAsync(path); await Remote.RefreshAsync(); StatusText = $"Created file {name}"; }
+        // A name that exists is refused, as locally, so no file is truncated.
+        try
+        {
+            if (await Remote.FileSystem.ExistsAsync(path)) throw new IOException($"The file '{path}' already exists.");
+            await Remote.FileSystem.CreateFileAsync(path); await Remote.RefreshAsync(); StatusText = $"Created file {name}";
+        }
         catch (Exception ex) { await _dialogs.ShowMessageAsync("Could not create file", ex.Message, "OK"); }
     }
 
@@ -833,9 +838,11 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
 
     public async ValueTask DisposeAsync()
     {
-        // Disconnect runs before the gate is disposed because it takes the gate itself. A
-        // disconnect that is still running makes this call return at once, before the gate is
-        // disposed.
+        // Disconnect runs before the gate is disposed because it takes the gate itself. A connect
+        // or disconnect that is still running is waited for first, so its Release comes before
+        // the gate is disposed and the connection it opened is closed here.
+        await _connectionGate.WaitAsync().ConfigureAwait(true);
+        _connectionGate.Release();
         try { await DisconnectAsync().ConfigureAwait(false); } catch { }
         _connectionGate.Dispose();
     }

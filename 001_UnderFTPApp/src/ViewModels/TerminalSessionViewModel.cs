@@ -339,7 +339,10 @@ public sealed partial class TerminalSessionViewModel : ObservableObject, IWorksp
     public async ValueTask DisposeAsync()
     {
         // The semaphore is disposed only after DisconnectAsync returns, because that method still
-        // releases it.
+        // releases it. A connect that is still running is waited for first, so the terminal it
+        // opens is closed here.
+        await _connectionGate.WaitAsync().ConfigureAwait(true);
+        _connectionGate.Release();
         await DisconnectAsync().ConfigureAwait(false);
         _connectionGate.Dispose();
     }
@@ -373,6 +376,15 @@ public sealed partial class TerminalSessionViewModel : ObservableObject, IWorksp
             State = SessionState.Disconnected;
             // Falls back to a generic message when the close event gives no reason.
             StatusText = string.IsNullOrWhiteSpace(e.Reason) ? "The SSH shell ended" : e.Reason!;
+
+            // The ended terminal is let go: its handlers are detached and it is disposed.
+            if (sender is ISshTerminal ended && ReferenceEquals(ended, _terminal))
+            {
+                _terminal = null;
+                ended.OutputReceived -= OnOutputReceived;
+                ended.Closed -= OnTerminalClosed;
+                _ = ended.DisposeAsync().AsTask();
+            }
         }
 
         if (_dispatcher.HasThreadAccess)

@@ -118,7 +118,7 @@ public sealed partial class TransferItemViewModel : ObservableObject
             EtaText = seconds switch
             {
                 < 1 => "less than a second left",
-                < 60 => $"{seconds:0}s left",
+                < 60 => $"{Math.Floor(seconds):0}s left",
                 < 3600 => $"{Math.Floor(seconds / 60):0}m {Math.Floor(seconds % 60):0}s left",
                 _ => $"{Math.Floor(seconds / 3600):0}h {Math.Floor((seconds % 3600) / 60):0}m left",
             };

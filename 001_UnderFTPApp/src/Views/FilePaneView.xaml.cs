@@ -800,9 +800,10 @@ public sealed partial class FilePaneView : UserControl
                 await _session.CreateRemoteFileAsync(name);
             else
             {
-                // The using disposal closes the new empty file's handle. A failure here skips the
-                // refresh and goes to the error dialog.
-                await using var stream = File.Create(Path.Combine(_viewModel.CurrentPath, name));
+                // The using disposal closes the new empty file's handle. CreateNew refuses a name
+                // that exists, so no file is truncated. A failure here skips the refresh and goes
+                // to the error dialog.
+                await using var stream = new FileStream(Path.Combine(_viewModel.CurrentPath, name), FileMode.CreateNew);
                 await _viewModel.RefreshAsync();
             }
         }
@@ -921,6 +922,12 @@ public sealed partial class FilePaneView : UserControl
         // accepts.
         e.Data.RequestedOperation = DataPackageOperation.Copy;
     }
+
+    /// <summary>
+    /// A drag that ends, dropped or cancelled, clears the shared context, so a later drop from
+    /// outside the app never reads it.
+    /// </summary>
+    private void ItemsList_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args) => TransferDragContext.Current = null;
 
     private void ItemsList_DragOver(object sender, DragEventArgs e)
     {

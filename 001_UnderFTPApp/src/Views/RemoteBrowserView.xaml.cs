@@ -268,6 +268,12 @@ public sealed partial class RemoteBrowserView : UserControl
         e.Data.RequestedOperation = DataPackageOperation.Copy;
     }
 
+    /// <summary>
+    /// A drag that ends, dropped or cancelled, clears the shared context, so a later drop from
+    /// outside the app never reads it.
+    /// </summary>
+    private void ItemsList_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args) => TransferDragContext.Current = null;
+
     private void ItemsList_DragOver(object sender, DragEventArgs e)
     {
         var ctx = TransferDragContext.Current;

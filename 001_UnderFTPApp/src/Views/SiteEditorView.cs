@@ -449,7 +449,7 @@ public sealed partial class SiteEditorView : UserControl
         var passwordMaybe = ssh && auth is AuthenticationMethod.KeyboardInteractive or AuthenticationMethod.Agent;
         FtpsModePanel.Visibility = ftps ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
         ScpNote.IsOpen = scp;
-        KeyboardInteractiveNote.IsOpen = ssh && auth != AuthenticationMethod.Agent;
+        KeyboardInteractiveNote.IsOpen = ssh && auth == AuthenticationMethod.KeyboardInteractive;
         AgentNote.IsOpen = ssh && auth == AuthenticationMethod.Agent;
         AuthPanel.Visibility = ssh ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
         // The password panel is hidden only for SSH private-key login. Non-SSH protocols always
