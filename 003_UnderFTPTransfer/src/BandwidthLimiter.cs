@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace UnderFTP.Transfer;
 
 /// <summary>
@@ -9,19 +11,19 @@ public sealed class BandwidthLimiter
     private readonly object _gate = new();
     private long _bytesPerSecond;
     private double _tokens;
-    private long _lastTicks = System.Diagnostics.Stopwatch.GetTimestamp();
+    private long _lastTicks = Stopwatch.GetTimestamp();
 
     public BandwidthLimiter(long bytesPerSecond = 0)
     {
-        _bytesPerSecond = System.Math.Max(0, bytesPerSecond);
+        _bytesPerSecond = Math.Max(0, bytesPerSecond);
     }
 
     public long BytesPerSecond
     {
-        get => System.Threading.Interlocked.Read(ref _bytesPerSecond);
+        get => Interlocked.Read(ref _bytesPerSecond);
         // Interlocked keeps 64-bit reads and writes atomic across threads. Negative values clamp
         // to 0, meaning unlimited.
-        set => System.Threading.Interlocked.Exchange(ref _bytesPerSecond, System.Math.Max(0, value));
+        set => Interlocked.Exchange(ref _bytesPerSecond, Math.Max(0, value));
     }
 
     public bool IsUnlimited => BytesPerSecond <= 0;
@@ -30,7 +32,7 @@ public sealed class BandwidthLimiter
     /// Consumes budget for <paramref name="bytes"/>; blocks the caller until
     /// enough tokens are available so the aggregate rate stays under the limit.
     /// </summary>
-    public void Acquire(int bytes, System.Threading.CancellationToken cancellationToken = default)
+    public void Acquire(int bytes, CancellationToken cancellationToken = default)
     {
         if (bytes <= 0)
         {
@@ -49,16 +51,16 @@ public sealed class BandwidthLimiter
             double delay;
             lock (_gate)
             {
-                var now = System.Diagnostics.Stopwatch.GetTimestamp();
-                var elapsedSeconds = (double)(now - _lastTicks) / System.Diagnostics.Stopwatch.Frequency;
+                var now = Stopwatch.GetTimestamp();
+                var elapsedSeconds = (double)(now - _lastTicks) / Stopwatch.Frequency;
                 // Moving the timestamp on every pass ensures each elapsed interval is credited
                 // exactly once.
                 _lastTicks = now;
 
                 // Refill (capped at 2 seconds of budget to avoid bursts).
-                var capacity = System.Math.Max(rate, 1) * 2.0;
+                var capacity = Math.Max(rate, 1) * 2.0;
                 // At a rate of 1000 B/s the bucket holds at most 2000 tokens.
-                _tokens = System.Math.Min(capacity, _tokens + (elapsedSeconds * rate));
+                _tokens = Math.Min(capacity, _tokens + (elapsedSeconds * rate));
                 // The bytes are deducted once, before the first check, so a negative balance is the
                 // debt that later refills must repay before writes may proceed.
                 _tokens -= owed;
@@ -77,7 +79,7 @@ public sealed class BandwidthLimiter
                 delay = -_tokens / rate;
                 // With a rate of 1000 and tokens at -500, the raw delay is 0.5 s. It is capped to
                 // 0.2 s, giving a 200 ms wait before re-checking.
-                delay = System.Math.Min(delay, 0.2);
+                delay = Math.Min(delay, 0.2);
             }
 
             if (cancellationToken.IsCancellationRequested)
@@ -87,7 +89,7 @@ public sealed class BandwidthLimiter
 
             // Rounds up to whole milliseconds and waits at least 1 ms, so a tiny deficit never
             // turns into a zero-length busy loop.
-            var milliseconds = System.Math.Max(1, (int)System.Math.Ceiling(delay * 1000));
+            var milliseconds = Math.Max(1, (int)Math.Ceiling(delay * 1000));
             if (cancellationToken.CanBeCanceled)
             {
                 // WaitOne returns true when cancellation is signalled, which ends the wait early
@@ -99,7 +101,7 @@ public sealed class BandwidthLimiter
             }
             else
             {
-                System.Threading.Thread.Sleep(milliseconds);
+                Thread.Sleep(milliseconds);
             }
         }
     }

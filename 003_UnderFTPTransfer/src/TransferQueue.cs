@@ -651,11 +651,10 @@ public sealed class TransferQueue : IAsyncDisposable
                 }
                 foreach (var id in stalled)
                 {
-                    CancellationTokenSource? token2;
-                    if (_activeTokens.TryGetValue(id, out token2))
+                    if (_activeTokens.TryGetValue(id, out var cancellation))
                     {
                         _logger.Warn($"Transfer stalled; resetting connection for job {id:D}.");
-                        try { token2.Cancel(); } catch (ObjectDisposedException) { }
+                        try { cancellation.Cancel(); } catch (ObjectDisposedException) { }
                     }
                 }
             }
@@ -832,7 +831,7 @@ public sealed class TransferQueue : IAsyncDisposable
     /// or no permission. They fail the job at once without using any retries.
     /// </summary>
     private static bool IsFatal(Exception ex) =>
-        ex is UnderFTP.Core.Services.RemoteAuthenticationException
+        ex is RemoteAuthenticationException
             or FileNotFoundException
             or DirectoryNotFoundException
             or UnauthorizedAccessException
