@@ -44,10 +44,10 @@ public sealed class ComparisonOptions
     public bool CompareTimestamps { get; init; } = true;
 
     /// <summary>
-    /// Matches ConflictRules.TimestampTolerance, so comparison and conflict checks agree on what
+    /// Defaults to ConflictRules.TimestampTolerance, so comparison and conflict checks agree on what
     /// counts as newer.
     /// </summary>
-    public TimeSpan TimestampTolerance { get; init; } = TimeSpan.FromSeconds(2);
+    public TimeSpan TimestampTolerance { get; init; } = ConflictRules.TimestampTolerance;
 
     public bool IncludeSubdirectories { get; init; } = true;
 }

@@ -21,7 +21,7 @@ public sealed class TransferItem
     public string? DestinationPath { get; set; }
 
     /// <summary>
-    /// Kept alongside Conflict; the shown code does not tie the two together.
+    /// Stored with each item beside Conflict; transfers decide by Conflict alone.
     /// </summary>
     public bool Overwrite { get; set; } = true;
 

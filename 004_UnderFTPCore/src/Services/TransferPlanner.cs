@@ -11,7 +11,7 @@ public static class TransferPlanner
         string remoteDirectory,
         int startOrder,
         AppSettings? settings = null,
-        CancellationToken cancellationToken = default) =>Task.Run(() =>
+        CancellationToken cancellationToken = default) => Task.Run(() =>
         {
             var items = new List<TransferItem>();
             var order = startOrder;
@@ -76,10 +76,10 @@ public static class TransferPlanner
             switch (entry.Action)
             {
                 case ComparisonAction.Upload:
-                    transfers.Add(ForSync(CreateItem(site, settings, TransferDirection.Upload, entry.LocalPath!, entry.RemotePath!, entry.LocalSize, order++)));
+                    transfers.Add(ForSync(CreateItem(site, settings, TransferDirection.Upload, entry.LocalPath, entry.RemotePath, entry.LocalSize, order++)));
                     break;
                 case ComparisonAction.Download:
-                    transfers.Add(ForSync(CreateItem(site, settings, TransferDirection.Download, entry.LocalPath!, entry.RemotePath!, entry.RemoteSize, order++)));
+                    transfers.Add(ForSync(CreateItem(site, settings, TransferDirection.Download, entry.LocalPath, entry.RemotePath, entry.RemoteSize, order++)));
                     break;
                 case ComparisonAction.DeleteLocal:
                 case ComparisonAction.DeleteRemote:
@@ -261,11 +261,11 @@ public static class TransferPlanner
         long size,
         int sortOrder)
     {
-  var verification = site.VerifyTransfers ?? settings?.VerifyTransfers ?? true
+        var verification = site.VerifyTransfers ?? settings?.VerifyTransfers ?? true
             ? settings?.VerifyWithChecksum == true ? TransferVerification.Checksum : TransferVerification.SizeOnly
             : TransferVerification.None;
 
-  return new TransferItem
+        return new TransferItem
         {
             SiteId = site.Id,
             SiteName = site.Name,
