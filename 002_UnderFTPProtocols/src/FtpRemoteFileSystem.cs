@@ -8,8 +8,17 @@
  * TransferFileFxpAsync drives a direct server-to-server copy by issuing raw commands on two
  * connected instances, and can poll progress through a third, short-lived instance.
  */
+using System.Net;
+using System.Net.Security;
+using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
 using FluentFTP;
+using FluentFTP.Client.BaseClient;
+using FluentFTP.Exceptions;
+using FluentFTP.Proxy.AsyncProxy;
 using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
@@ -130,7 +139,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             UploadDataType = FtpDataType.Binary,
             DownloadDataType = FtpDataType.Binary,
             ListingDataType = FtpDataType.ASCII,
-            SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13,
+            SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
             NoopInterval = _keepAliveSeconds * 1000,
             LogToConsole = false,
             LogHost = false,
@@ -152,32 +161,32 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
 
         // A blank username logs in as "anonymous", and only that login with an empty password gets
         // "anonymous@" as its password.
-        var username = string.IsNullOrWhiteSpace(_site.Username) ? "anonymous" : _site.Username!;
+        var username = string.IsNullOrWhiteSpace(_site.Username) ? "anonymous" : _site.Username;
         var password = string.IsNullOrEmpty(_password) && username == "anonymous" ? "anonymous@" : _password;
 
         // CreateClient decides between a direct client and a proxy client; encoding and handlers
         // are attached afterwards so both kinds get them.
         _client = CreateClient(username, password!, config);
-        _client!.Encoding = ResolveEncoding(_encodingName);
+        _client.Encoding = ResolveEncoding(_encodingName);
         if (_clientCertificate is not null)
         {
             // When a client certificate is in use, the authentication options turn off TLS session
             // resumption for this client.
-            _client!.ConfigureAuthentication += (_, e) => e.Options.AllowTlsResume = false;
+            _client.ConfigureAuthentication += (_, e) => e.Options.AllowTlsResume = false;
         }
 
         _logger.Debug($"FTP connection for {_site.Host}:{_site.Port} uses {_proxy ?? ProxyConfiguration.Direct}.");
 
         // The handler is attached before Connect so the TLS handshake during Connect already goes
         // through the pin and trust-policy checks.
-        _client!.ValidateCertificate += OnValidateCertificate;
+        _client.ValidateCertificate += OnValidateCertificate;
         try
         {
             await _client.Connect(cancellationToken).ConfigureAwait(false);
 
             // A blank initial path means the root; "~" skips the directory change so the session
             // stays where the server placed it after login.
-            var home = string.IsNullOrWhiteSpace(_site.InitialRemotePath) ? "/" : _site.InitialRemotePath!;
+            var home = string.IsNullOrWhiteSpace(_site.InitialRemotePath) ? "/" : _site.InitialRemotePath;
             if (home != "~")
             {
                 await _client.SetWorkingDirectory(home, cancellationToken).ConfigureAwait(false);
@@ -188,12 +197,12 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             _workingDirectory = await _client.GetWorkingDirectory(cancellationToken).ConfigureAwait(false);
             _logger.Info($"FTP connected to {_site.Host}:{_site.Port} ({_site.Protocol})");
         }
-        catch (FluentFTP.Exceptions.FtpAuthenticationException exception)
+        catch (FtpAuthenticationException exception)
         {
             // On authentication failure the half-built client and certificate are released and the
             // field cleared, so the instance is left disconnected and ConnectAsync can be tried
             // again; the error is rethrown as RemoteAuthenticationException.
-            _client!.ValidateCertificate -= OnValidateCertificate;
+            _client.ValidateCertificate -= OnValidateCertificate;
             _client.Dispose();
             _client = null;
             _clientCertificate?.Dispose();
@@ -204,7 +213,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         catch
         {
             // Any other failure gets the same cleanup and is rethrown unchanged.
-            _client!.ValidateCertificate -= OnValidateCertificate;
+            _client.ValidateCertificate -= OnValidateCertificate;
             _client.Dispose();
             _client = null;
             _clientCertificate?.Dispose();
@@ -489,7 +498,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             if (!isDirectory) size = await client.GetFileSize(normalized, -1, cancellationToken).ConfigureAwait(false);
             modified = await client.GetModifiedTime(normalized, cancellationToken).ConfigureAwait(false);
         }
-        catch (FluentFTP.Exceptions.FtpCommandException exception)
+        catch (FtpCommandException exception)
         {
             _logger.Debug($"FTP GetEntry '{normalized}' size or modified time failed: {exception.Message}");
         }
@@ -536,7 +545,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             await client.SetModifiedTime(RemotePath.Normalize(path), modifiedUtc, cancellationToken).ConfigureAwait(false);
             return true;
         }
-        catch (FluentFTP.Exceptions.FtpCommandException)
+        catch (FtpCommandException)
         {
             // A server that rejects the command makes this return false rather than throw, so
             // callers can treat timestamps as optional.
@@ -566,7 +575,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             }
             return result.Algorithm == requested ? result.Value : null;
         }
-        catch (Exception exception) when (exception is FluentFTP.Exceptions.FtpCommandException or FluentFTP.Exceptions.FtpHashUnsupportedException
+        catch (Exception exception) when (exception is FtpCommandException or FtpHashUnsupportedException
             or NotSupportedException or InvalidOperationException)
         {
             // Unsupported or refused hashing is logged at debug level and treated as unavailable.
@@ -657,7 +666,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             var restart = await source.Execute($"REST {resumeOffset}", cancellationToken).ConfigureAwait(false);
             if (!restart.Success)
             {
-                throw new FluentFTP.Exceptions.FtpCommandException(restart);
+                throw new FtpCommandException(restart);
             }
         }
 
@@ -666,11 +675,11 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         var passive = await source.Execute("PASV", cancellationToken).ConfigureAwait(false);
         if (!passive.Success)
         {
-            throw new FluentFTP.Exceptions.FtpCommandException(passive);
+            throw new FtpCommandException(passive);
         }
         // The first run of six numbers is taken from the reply; by the FTP standard the port is
         // the fifth number times 256 plus the sixth, so 19,137 means 5001.
-        var match = System.Text.RegularExpressions.Regex.Match(passive.Message, @"(\d+),(\d+),(\d+),(\d+),(\d+),(\d+)");
+        var match = Regex.Match(passive.Message, @"(\d+),(\d+),(\d+),(\d+),(\d+),(\d+)");
         if (!match.Success)
         {
             throw new IOException("Malformed PASV response from " + _site.Host + ": " + passive.Message);
@@ -681,7 +690,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             .ConfigureAwait(false);
         if (!portReply.Success)
         {
-            throw new FluentFTP.Exceptions.FtpCommandException(portReply);
+            throw new FtpCommandException(portReply);
         }
 
         // The destination is told to store before the source is told to send, so it is waiting for
@@ -690,7 +699,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         var store = await targetClient.Execute(storeCommand, cancellationToken).ConfigureAwait(false);
         if (!store.Success)
         {
-            throw new FluentFTP.Exceptions.FtpCommandException(store);
+            throw new FtpCommandException(store);
         }
         var retrieve = await source.Execute("RETR " + sourceName, cancellationToken).ConfigureAwait(false);
         if (!retrieve.Success)
@@ -698,7 +707,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             // If the source refuses to send, the pending store on the destination is aborted
             // before the error is thrown.
             await TryAbortAsync(targetClient).ConfigureAwait(false);
-            throw new FluentFTP.Exceptions.FtpCommandException(retrieve);
+            throw new FtpCommandException(retrieve);
         }
 
         // The destination reaches its final reply only after the direct
@@ -781,11 +790,11 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         // reply is reported ahead of the destination's.
         if (!sourceCompletion.Result.Success)
         {
-            throw new FluentFTP.Exceptions.FtpCommandException(sourceCompletion.Result);
+            throw new FtpCommandException(sourceCompletion.Result);
         }
         if (!targetCompletion.Result.Success)
         {
-            throw new FluentFTP.Exceptions.FtpCommandException(targetCompletion.Result);
+            throw new FtpCommandException(targetCompletion.Result);
         }
     }
 
@@ -862,7 +871,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             return X509CertificateLoader.LoadPkcs12FromFile(
                 path, _clientCertificatePassword, X509KeyStorageFlags.DefaultKeySet);
         }
-        catch (Exception exception) when (exception is System.Security.Cryptography.CryptographicException
+        catch (Exception exception) when (exception is CryptographicException
             or IOException or UnauthorizedAccessException)
         {
             throw new InvalidOperationException(
@@ -884,33 +893,33 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             ProxyPort = _proxy.Port,
             ProxyCredentials = string.IsNullOrEmpty(_proxy.Username) && string.IsNullOrEmpty(_proxy.Password)
                 ? null
-                : new System.Net.NetworkCredential(_proxy.Username, _proxy.Password),
+                : new NetworkCredential(_proxy.Username, _proxy.Password),
             FtpHost = _site.Host,
             FtpPort = _site.Port,
-            FtpCredentials = new System.Net.NetworkCredential(username, password),
+            FtpCredentials = new NetworkCredential(username, password),
         };
         // Every proxy kind other than HTTP CONNECT goes through the SOCKS5 client.
         AsyncFtpClient client = _proxy.Kind != ProxyKind.HttpConnect
-            ? new FluentFTP.Proxy.AsyncProxy.AsyncFtpClientSocks5Proxy(profile)
-            : new FluentFTP.Proxy.AsyncProxy.AsyncFtpClientHttp11Proxy(profile);
+            ? new AsyncFtpClientSocks5Proxy(profile)
+            : new AsyncFtpClientHttp11Proxy(profile);
         // Host, port, credentials and configuration are also set on the proxy client itself, so it
         // carries the same settings as a direct client.
         client.Host = _site.Host;
         client.Port = _site.Port;
-        client.Credentials = new System.Net.NetworkCredential(username, password);
+        client.Credentials = new NetworkCredential(username, password);
         client.Config = config;
         return client;
     }
 
-    private static System.Text.Encoding ResolveEncoding(string name)
+    private static Encoding ResolveEncoding(string name)
     {
         // Matching ignores case and surrounding spaces, so " latin1 " gives Latin-1; every other
         // name, UTF-8 included, gives UTF-8 without a byte-order mark.
         return name.Trim().ToUpperInvariant() switch
         {
-            "ASCII" or "US-ASCII" => System.Text.Encoding.ASCII,
-            "ISO-8859-1" or "LATIN1" or "LATIN-1" => System.Text.Encoding.Latin1,
-            _ => new System.Text.UTF8Encoding(false),
+            "ASCII" or "US-ASCII" => Encoding.ASCII,
+            "ISO-8859-1" or "LATIN1" or "LATIN-1" => Encoding.Latin1,
+            _ => new UTF8Encoding(false),
         };
     }
 
@@ -936,13 +945,13 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
         return client;
     }
 
-    private void OnValidateCertificate(FluentFTP.Client.BaseClient.BaseFtpClient control, FtpSslValidationEventArgs e)
+    private void OnValidateCertificate(BaseFtpClient control, FtpSslValidationEventArgs e)
     {
         try
         {
             // Certificates that pass standard validation are accepted without checking the pin
             // store or asking the user.
-            if (e.PolicyErrors == System.Net.Security.SslPolicyErrors.None)
+            if (e.PolicyErrors == SslPolicyErrors.None)
             {
                 e.Accept = true;
                 return;
@@ -957,7 +966,7 @@ public sealed class FtpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable, I
             using var x509 = new X509Certificate2(e.Certificate);
             // The pin is the SHA-256 hash of the certificate as uppercase hex; the stored value is
             // compared ignoring case.
-            var thumbprint = Convert.ToHexString(x509.GetCertHash(System.Security.Cryptography.HashAlgorithmName.SHA256));
+            var thumbprint = Convert.ToHexString(x509.GetCertHash(HashAlgorithmName.SHA256));
             // The handler runs synchronously, so the trust-store and policy calls are waited on in
             // place before the handshake can continue.
             var trusted = _trustStore.FindCertificateAsync(_site.Host, _site.Port).GetAwaiter().GetResult();

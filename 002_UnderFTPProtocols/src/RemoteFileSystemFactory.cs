@@ -72,7 +72,7 @@ public sealed class RemoteFileSystemFactory : IRemoteFileSystemFactory, ISshTerm
         var (connectTimeout, keepAlive) = ResolveTimeouts(site);
 
         return new SshTerminal(
-            site, password, keyPassphrase!, _trustStore, _trustPolicy, _logger,
+            site, password, keyPassphrase, _trustStore, _trustPolicy, _logger,
             connectTimeout, keepAlive, _interactivePrompt, ResolveProxy(site));
     }
 

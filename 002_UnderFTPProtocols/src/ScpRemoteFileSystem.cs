@@ -7,6 +7,7 @@ using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace UnderFTP.Protocols;
 
@@ -89,7 +90,7 @@ internal sealed class ScpRemoteFileSystem : IRemoteFileSystem
         await using var output = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
         await RunAsync(client =>
         {
-            EventHandler<Renci.SshNet.Common.ScpDownloadEventArgs> report = (_, e) =>
+            EventHandler<ScpDownloadEventArgs> report = (_, e) =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 progress?.Report(e.Downloaded);
@@ -106,7 +107,7 @@ internal sealed class ScpRemoteFileSystem : IRemoteFileSystem
         await using var input = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         await RunAsync(client =>
         {
-            EventHandler<Renci.SshNet.Common.ScpUploadEventArgs> report = (_, e) =>
+            EventHandler<ScpUploadEventArgs> report = (_, e) =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 progress?.Report(e.Uploaded);

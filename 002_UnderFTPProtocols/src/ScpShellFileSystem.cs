@@ -70,7 +70,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         // time.
         if (_client is not null)
         {
-            this.Disconnect();
+            Disconnect();
         }
 
         // The authentication builder returns its result synchronously, so it runs on a pool thread
@@ -102,8 +102,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
 
             // Resolving the folder runs shell commands, so it needs the open session; if it
             // throws, the catch blocks below dispose the new client.
-            var workingDirectory = await ResolveWorkingDirectoryAsync(cancellationToken).ConfigureAwait(false);
-            _workingDirectory = workingDirectory;
+            _workingDirectory = await ResolveWorkingDirectoryAsync(cancellationToken).ConfigureAwait(false);
             _logger.Info($"SCP shell metadata connected to {_site.Host}:{_site.Port} ({_workingDirectory})");
         }
         catch (SshAuthenticationException error)
@@ -138,7 +137,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         var initial = _site.InitialRemotePath;
         if (string.IsNullOrWhiteSpace(initial) || initial is "~")
         {
-            var home = await this.RunAsync("pwd", cancellationToken).ConfigureAwait(false);
+            var home = await RunAsync("pwd", cancellationToken).ConfigureAwait(false);
             var path = RemotePath.Normalize(home.Output.Trim());
             // If normalizing the pwd output leaves an empty string, root is used.
             return path.Length == 0 ? "/" : path;
@@ -147,7 +146,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         if (initial.StartsWith('/'))
         {
             var path = RemotePath.Normalize(initial);
-            var probe = await this.RunAsync($"test -d {Quote(path)}", cancellationToken).ConfigureAwait(false);
+            var probe = await RunAsync($"test -d {Quote(path)}", cancellationToken).ConfigureAwait(false);
             if (probe.ExitCode != 0)
             {
                 throw new DirectoryNotFoundException($"Remote folder not found: {path}");
@@ -160,7 +159,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         // A leading ~ must stay unquoted for the shell to expand it, so it goes through
         // BuildHomePath; any other relative path is quoted whole.
         var expression = target.StartsWith('~') ? BuildHomePath(target) : Quote(target);
-        var result = await this.RunAsync($"cd {expression} && pwd", cancellationToken).ConfigureAwait(false);
+        var result = await RunAsync($"cd {expression} && pwd", cancellationToken).ConfigureAwait(false);
         if (result.ExitCode != 0)
         {
             throw new DirectoryNotFoundException($"Remote folder not found: {target}{FormatError(result)}");
@@ -192,7 +191,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
 
     public Task DisconnectAsync(CancellationToken cancellationToken = default)
     {
-        this.Disconnect();
+        Disconnect();
         return Task.CompletedTask;
     }
 
@@ -208,7 +207,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
             return;
         }
 
-        this.Detach(client);
+        Detach(client);
         try
         {
             if (client.IsConnected)
@@ -242,7 +241,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         CancellationToken cancellationToken = default)
     {
         var normalized = RemotePath.Normalize(path);
-        var entries = await this.ListCoreAsync(normalized, cancellationToken).ConfigureAwait(false);
+        var entries = await ListCoreAsync(normalized, cancellationToken).ConfigureAwait(false);
         // The working directory is set only after the listing succeeds, so a failed listing keeps
         // the previous folder.
         _workingDirectory = normalized;
@@ -255,7 +254,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
     {
         // LC_ALL=C fixes the language and date format of ls output for the parser; -n prints
         // numeric owner and group ids, and -a includes hidden entries.
-        var result = await this.RunAsync(
+        var result = await RunAsync(
             $"LC_ALL=C ls -lan {Quote(normalized)}",
             cancellationToken).ConfigureAwait(false);
         if (result.ExitCode != 0)
@@ -281,20 +280,20 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         // Lists the parent through ListCoreAsync, which leaves the working directory unchanged,
         // and matches the name by exact ordinal comparison; the result is null when no entry
         // matches.
-        var entries = await this.ListCoreAsync(parent, cancellationToken).ConfigureAwait(false);
+        var entries = await ListCoreAsync(parent, cancellationToken).ConfigureAwait(false);
         return entries.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.Ordinal));
     }
 
     public Task<string> GetWorkingDirectoryAsync(CancellationToken cancellationToken = default)
-        => Task.FromResult(this.WorkingDirectory);
+        => Task.FromResult(WorkingDirectory);
 
     public async Task CreateDirectoryAsync(string path, CancellationToken cancellationToken = default)
     {
         var normalized = RemotePath.Normalize(path);
         // mkdir -p also creates missing parent folders and succeeds when the folder already
         // exists.
-        this.EnsureSuccess(
-            await this.RunAsync($"mkdir -p {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($"mkdir -p {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
             $"create folder '{normalized}'");
     }
 
@@ -303,8 +302,8 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         var normalized = RemotePath.Normalize(path);
         // The ": >" redirection creates an empty file, or truncates an existing file to zero
         // bytes.
-        this.EnsureSuccess(
-            await this.RunAsync($": > {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($": > {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
             $"create file '{normalized}'");
     }
 
@@ -312,8 +311,8 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
     {
         var normalized = RemotePath.Normalize(path);
         // rm -f succeeds even when the file does not exist.
-        this.EnsureSuccess(
-            await this.RunAsync($"rm -f {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($"rm -f {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
             $"delete file '{normalized}'");
     }
 
@@ -322,8 +321,8 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         var normalized = RemotePath.Normalize(path);
         // rmdir removes only empty folders; a folder with contents gives a nonzero exit and so an
         // IOException.
-        this.EnsureSuccess(
-            await this.RunAsync($"rmdir {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($"rmdir {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
             $"delete folder '{normalized}'");
     }
 
@@ -333,15 +332,15 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         var destination = RemotePath.Normalize(newPath);
         // mv -f replaces an existing destination file without asking; if the destination is an
         // existing folder, mv moves the source inside it.
-        this.EnsureSuccess(
-            await this.RunAsync($"mv -f {Quote(source)} {Quote(destination)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($"mv -f {Quote(source)} {Quote(destination)}", cancellationToken).ConfigureAwait(false),
             $"rename '{source}' to '{destination}'");
     }
 
     public async Task<bool> ExistsAsync(string path, CancellationToken cancellationToken = default)
     {
         var normalized = RemotePath.Normalize(path);
-        var result = await this.RunAsync($"test -e {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
+        var result = await RunAsync($"test -e {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
         // test -e exits with 1 when the path is absent; any other status, including -1 for a
         // missing exit status, is treated as an error.
         return result.ExitCode switch
@@ -358,8 +357,8 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         // Reading the file through a redirect makes wc print only a count with no file name; the
         // trimmed output is split on spaces in case of padding, and NumberStyles.None rejects
         // signs and stray characters.
-        var result = await this.RunAsync($"wc -c < {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
-        this.EnsureSuccess(result, $"read the size of '{normalized}'");
+        var result = await RunAsync($"wc -c < {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
+        EnsureSuccess(result, $"read the size of '{normalized}'");
         var field = result.Output.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         if (!long.TryParse(field, NumberStyles.None, CultureInfo.InvariantCulture, out var size))
         {
@@ -376,8 +375,8 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
     {
         var normalized = RemotePath.Normalize(path);
         var mode = UnixPermissions.Format(unixMode);
-        this.EnsureSuccess(
-            await this.RunAsync($"chmod {mode} {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
+        EnsureSuccess(
+            await RunAsync($"chmod {mode} {Quote(normalized)}", cancellationToken).ConfigureAwait(false),
             $"change permissions on '{normalized}'");
     }
 
@@ -391,7 +390,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
         // a value of kind Unspecified is treated as local time by ToUniversalTime before
         // conversion.
         var stamp = modifiedUtc.ToUniversalTime().ToString("yyyyMMddHHmm.ss", CultureInfo.InvariantCulture);
-        var result = await this.RunAsync(
+        var result = await RunAsync(
             $"TZ=UTC touch -t {stamp} {Quote(normalized)}",
             cancellationToken).ConfigureAwait(false);
 
@@ -420,7 +419,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
             _ => "sha256sum"
         };
 
-        var result = await this.RunAsync($"{utility} {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
+        var result = await RunAsync($"{utility} {Quote(normalized)}", cancellationToken).ConfigureAwait(false);
         if (result.ExitCode != 0)
         {
             return null;
@@ -458,7 +457,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
     /// </summary>
     private async Task<ShellCommandResult> RunAsync(string command, CancellationToken cancellationToken)
     {
-        var client = this.EnsureConnected();
+        var client = EnsureConnected();
         using var sshCommand = client.CreateCommand(command);
         sshCommand.CommandTimeout = TimeSpan.FromSeconds(Math.Max(30, _connectTimeoutSeconds * 2));
 
@@ -525,7 +524,7 @@ internal sealed class ScpShellFileSystem : IRemoteFileSystem, IAsyncDisposable
 
     public ValueTask DisposeAsync()
     {
-        this.Disconnect();
+        Disconnect();
         return ValueTask.CompletedTask;
     }
 

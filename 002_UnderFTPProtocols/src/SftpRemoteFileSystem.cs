@@ -115,8 +115,7 @@ public sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
             // the connect fails through the catch blocks below.
             if (!string.IsNullOrEmpty(initial) && initial != "~")
             {
-                var directory = initial;
-                await Task.Run(() => client.ChangeDirectory(directory), cancellationToken).ConfigureAwait(false);
+                await Task.Run(() => client.ChangeDirectory(initial), cancellationToken).ConfigureAwait(false);
             }
             // The client's own directory is read back, so the resolved absolute path (including
             // the home directory) becomes the starting point.
@@ -313,7 +312,7 @@ public sealed class SftpRemoteFileSystem : IRemoteFileSystem, IAsyncDisposable
             // The whole remote file is read and hashed locally. Any algorithm other than MD5 or
             // SHA-1 falls through to SHA-256, and the digest is returned as lowercase hex.
             using var input = client.OpenRead(normalized);
-            using System.Security.Cryptography.HashAlgorithm hasher = algorithm switch
+            using HashAlgorithm hasher = algorithm switch
             {
                 ChecksumAlgorithm.Md5 => MD5.Create(),
                 ChecksumAlgorithm.Sha1 => SHA1.Create(),

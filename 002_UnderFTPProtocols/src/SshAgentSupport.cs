@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using UnderFTP.Core.Services;
 using Renci.SshNet;
 using Renci.SshNet.Security;
-using SshNetHostAlgorithm = Renci.SshNet.Security.HostAlgorithm;
 
 namespace UnderFTP.Protocols;
 
@@ -108,7 +107,7 @@ internal static class SshAgentSupport
 }
 
 /// <summary>
-/// Exposes the agent's keys to SSH.NET as one <see cref="SshNetHostAlgorithm"/>
+/// Exposes the agent's keys to SSH.NET as one <see cref="HostAlgorithm"/>
 /// per signature the agent can make. For an RSA key the library negotiates the
 /// SHA-2 variants the server accepts instead of the deprecated ssh-rsa.
 /// </summary>
@@ -116,7 +115,7 @@ internal sealed class SshAgentKeySource : IPrivateKeySource
 {
     public SshAgentKeySource(IEnumerable<SshAgentIdentity> identities)
     {
-        var algorithms = new List<SshNetHostAlgorithm>();
+        var algorithms = new List<HostAlgorithm>();
         foreach (var identity in identities)
         {
             // An RSA key yields three entries, ordered from strongest to the legacy ssh-rsa. The
@@ -138,7 +137,7 @@ internal sealed class SshAgentKeySource : IPrivateKeySource
         HostKeyAlgorithms = algorithms;
     }
 
-    public IReadOnlyCollection<SshNetHostAlgorithm> HostKeyAlgorithms { get; }
+    public IReadOnlyCollection<HostAlgorithm> HostKeyAlgorithms { get; }
 }
 
 /// <summary>
@@ -146,7 +145,7 @@ internal sealed class SshAgentKeySource : IPrivateKeySource
 /// these objects — the key blob goes into the USERAUTH_REQUEST and
 /// <see cref="Sign"/> into the signature field — so the agent supplies both.
 /// </summary>
-internal sealed class AgentHostAlgorithm : SshNetHostAlgorithm
+internal sealed class AgentHostAlgorithm : HostAlgorithm
 {
     private readonly SshAgentIdentity _identity;
     private readonly uint _flags;

@@ -67,8 +67,7 @@ internal static class SshConnectionSupport
             PrivateKeyFile key = string.IsNullOrEmpty(keyPassphrase)
                 ? new PrivateKeyFile(site.PrivateKeyPath)
                 : new PrivateKeyFile(site.PrivateKeyPath, keyPassphrase);
-            PrivateKeyAuthenticationMethod privateKeyAuthentication = new(site.Username, key);
-            return new Renci.SshNet.AuthenticationMethod[] { privateKeyAuthentication };
+            return [new PrivateKeyAuthenticationMethod(site.Username, key)];
         }
 
         // Otherwise password authentication is offered alone, even when the password is empty.

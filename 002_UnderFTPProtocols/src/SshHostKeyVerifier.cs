@@ -1,5 +1,6 @@
 using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
+using Renci.SshNet.Common;
 
 namespace UnderFTP.Protocols;
 
@@ -21,7 +22,7 @@ internal sealed class SshHostKeyVerifier
         _logger = logger;
     }
 
-    public void Verify(object? sender, Renci.SshNet.Common.HostKeyEventArgs e)
+    public void Verify(object? sender, HostKeyEventArgs e)
     {
         // Any failure while reading the store or asking the policy rejects the key, so an
         // unreachable store never lets a connection through.

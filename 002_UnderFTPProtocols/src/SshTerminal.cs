@@ -9,6 +9,7 @@
  */
 using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
+using UnderFTP.Core.Services;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using System.Text;
@@ -22,7 +23,7 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
 
     private readonly SiteProfile _site;
     private readonly string _password;
-    private readonly string _keyPassphrase;
+    private readonly string? _keyPassphrase;
     private readonly IAppLogger _logger;
     private readonly int _connectTimeoutSeconds;
     private readonly int _keepAliveSeconds;
@@ -50,7 +51,7 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
     public SshTerminal(
         SiteProfile site,
         string password,
-        string keyPassphrase,
+        string? keyPassphrase,
         ITrustStore trustStore,
         IHostTrustPolicy trustPolicy,
         IAppLogger logger,
@@ -67,7 +68,7 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
         _connectTimeoutSeconds = Math.Clamp(connectTimeoutSeconds, 5, 120);
         // A negative value gives 0; anything else is clamped to 5 to 600, so 0 becomes 5 and 1000
         // becomes 600.
-        _keepAliveSeconds = keepAliveSeconds is < 0 ? 0 : Math.Clamp(keepAliveSeconds, 5, 600);
+        _keepAliveSeconds = keepAliveSeconds < 0 ? 0 : Math.Clamp(keepAliveSeconds, 5, 600);
         _hostKeyVerifier = new SshHostKeyVerifier(site.Host, site.Port, trustStore, trustPolicy, logger);
         _interactivePrompt = interactivePrompt;
         _proxy = proxy;
@@ -139,7 +140,7 @@ public sealed class SshTerminal : ISshTerminal, IAsyncDisposable
             // the application's own exception, so no half-open connection is left behind.
             client.HostKeyReceived -= _hostKeyVerifier.Verify;
             client.Dispose();
-            throw new Core.Services.RemoteAuthenticationException(
+            throw new RemoteAuthenticationException(
                 $"SSH authentication failed for {_site.Host}:{_site.Port}: {exception.Message}",
                 exception);
         }
