@@ -19,6 +19,9 @@ using UnderFTP.Core.Models;
 using UnderFTP.App.ViewModels;
 using WinRT.Interop;
 using Windows.System;
+using Microsoft.UI;
+using System.ComponentModel;
+using System.Diagnostics;
 
 namespace UnderFTP.App;
 
@@ -115,14 +118,14 @@ public sealed partial class MainWindow : Window
         // Fix caption button colours for the active theme
         if (_appWindow is null) return;
         var titleBar = _appWindow.TitleBar;
-        titleBar.ButtonBackgroundColor = Microsoft.UI.Colors.Transparent;
-        titleBar.ButtonInactiveBackgroundColor = Microsoft.UI.Colors.Transparent;
+        titleBar.ButtonBackgroundColor = Colors.Transparent;
+        titleBar.ButtonInactiveBackgroundColor = Colors.Transparent;
         // An alpha of 24 out of 255 is roughly a 9% white or black overlay; 40 out of 255 is
         // roughly 16% for pressed.
         titleBar.ButtonHoverBackgroundColor = isDark ? Windows.UI.Color.FromArgb(24, 255, 255, 255) : Windows.UI.Color.FromArgb(24, 0, 0, 0);
         titleBar.ButtonPressedBackgroundColor = isDark ? Windows.UI.Color.FromArgb(40, 255, 255, 255) : Windows.UI.Color.FromArgb(40, 0, 0, 0);
-        titleBar.ButtonForegroundColor = isDark ? Microsoft.UI.Colors.White : Microsoft.UI.Colors.Black;
-        titleBar.ButtonInactiveForegroundColor = isDark ? Microsoft.UI.Colors.Gray : Microsoft.UI.Colors.DimGray;
+        titleBar.ButtonForegroundColor = isDark ? Colors.White : Colors.Black;
+        titleBar.ButtonInactiveForegroundColor = isDark ? Colors.Gray : Colors.DimGray;
     }
 
     private void ConfigureWindow()
@@ -130,7 +133,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var hwnd = WindowNative.GetWindowHandle(this);
-            var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
+            var windowId = Win32Interop.GetWindowIdFromWindow(hwnd);
             _appWindow = AppWindow.GetFromWindowId(windowId);
             _appWindow.Title = Title;
 
@@ -396,7 +399,7 @@ public sealed partial class MainWindow : Window
         _ = ViewModel.SetTransfersCollapsedAsync(collapsed);
     }
 
-    private void OnTransferViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnTransferViewModelChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (!_transfersInitialized) return;
         // First transfer queued? Pop the queue open so the user sees the new row.
@@ -420,7 +423,7 @@ public sealed partial class MainWindow : Window
         RebuildSiteRows();
     }
 
-    private async void SiteList_DoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+    private async void SiteList_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
     {
         // Only treat this as a row double-tap when the tap landed on a row, not on the list surface.
         if (FindAncestor<ListViewItem>(e.OriginalSource as DependencyObject) is null) return;
@@ -436,7 +439,7 @@ public sealed partial class MainWindow : Window
         else if (SiteList.SelectedItem is SiteGroupViewModel group) { e.Handled = true; group.IsExpanded = !group.IsExpanded; _collapsedGroups[group.Name] = !group.IsExpanded; RebuildSiteRows(); }
     }
 
-    private void SiteList_RightTapped(object sender, Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs e)
+    private void SiteList_RightTapped(object sender, RightTappedRoutedEventArgs e)
     {
         // Keep the list selection in sync with the row the user right-clicked,
         // so the menu actions (Connect / Edit / Duplicate / Delete) apply to it.
@@ -537,7 +540,7 @@ public sealed partial class MainWindow : Window
 
     private async void QuickConnect_Click(object sender, RoutedEventArgs e) { await RunQuickConnectAsync(); }
 
-    private async void QuickConnectBox_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private async void QuickConnectBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (e.Key != VirtualKey.Enter) return;
         e.Handled = true;
@@ -679,7 +682,7 @@ public sealed partial class MainWindow : Window
         try
         {
             // The path is quoted so Explorer receives a folder with spaces as one argument.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{ViewModel.Paths.DataDirectory}\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", $"\"{ViewModel.Paths.DataDirectory}\"") { UseShellExecute = true });
         }
         catch (Exception ex) { App.Services?.Logger.Warn("Could not open data folder: " + ex.Message); }
     }
@@ -711,7 +714,7 @@ public sealed partial class MainWindow : Window
 
     private static T? FindAncestor<T>(DependencyObject? element) where T : DependencyObject
     {
-        while (element is not null && element is not T) element = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(element);
+        while (element is not null && element is not T) element = VisualTreeHelper.GetParent(element);
         return element as T;
     }
 

@@ -16,6 +16,8 @@ using Microsoft.UI.Xaml.Controls;
 using UnderFTP.App.Helpers;
 using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
+using Microsoft.UI.Xaml.Media;
+using UnderFTP.Core.Services;
 
 namespace UnderFTP.App.Services;
 
@@ -29,7 +31,7 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
     /// One shared monospace font for the fingerprint text boxes, created once rather than per
     /// dialog.
     /// </summary>
-    private static readonly Microsoft.UI.Xaml.Media.FontFamily MonoFont = new("Consolas");
+    private static readonly FontFamily MonoFont = new("Consolas");
 
     public Task ShowMessageAsync(string title, string message, string closeText = "OK")
     {
@@ -80,7 +82,7 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
             var input = new TextBox { Text = initialValue, PlaceholderText = placeholder, SelectionStart = initialValue.Length };
             AutomationProperties.SetAutomationId(input, "PromptTextBox");
             var panel = new StackPanel { Spacing = 8 };
-            panel.Children.Add(new TextBlock { Text = label, Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["BodyTextBlockStyle"] });
+            panel.Children.Add(new TextBlock { Text = label, Style = (Style)Application.Current.Resources["BodyTextBlockStyle"] });
             panel.Children.Add(input);
             var dialog = new ContentDialog { Title = title, Content = panel, PrimaryButtonText = primaryText, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
             dialog.XamlRoot = await GetRootAsync();
@@ -258,7 +260,7 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
                 {
                     Text = prompt,
                     TextWrapping = TextWrapping.Wrap,
-                    Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+                    Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
                 });
 
                 // Questions marked Echo get a visible TextBox; all others get a masked
@@ -348,7 +350,7 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
             var destination = facts.DestinationPath.Replace('\\', '/');
             // The suggestion comes from ConflictRules.UniqueName, applied to the destination file
             // name with counter 1.
-            var suggestedName = ConflictRules.UniqueName(System.IO.Path.GetFileName(destination), 1);
+            var suggestedName = ConflictRules.UniqueName(Path.GetFileName(destination), 1);
             var renameBox = new TextBox { Header = "New name (used by Keep both)", Text = suggestedName, IsEnabled = false };
             // The rename box starts disabled, since Skip is preselected, and is enabled only while
             // the selected item's Tag is Rename.
@@ -419,17 +421,17 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
                         // normalized; otherwise it is joined to the parent directory of the
                         // destination.
                         renamePath = proposed.StartsWith('/')
-                            ? UnderFTP.Core.Services.RemotePath.Normalize(proposed)
-                            : UnderFTP.Core.Services.RemotePath.Combine(UnderFTP.Core.Services.RemotePath.Parent(facts.DestinationPath), proposed);
+                            ? RemotePath.Normalize(proposed)
+                            : RemotePath.Combine(RemotePath.Parent(facts.DestinationPath), proposed);
                     }
                     else
                     {
                         // A rooted local name is used as typed; otherwise "copy.txt" with
                         // destination C:\data\report.txt becomes C:\data\copy.txt, and a null
                         // directory falls back to an empty string.
-                        renamePath = System.IO.Path.IsPathRooted(proposed)
+                        renamePath = Path.IsPathRooted(proposed)
                             ? proposed
-                            : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(facts.DestinationPath) ?? string.Empty, proposed);
+                            : Path.Combine(Path.GetDirectoryName(facts.DestinationPath) ?? string.Empty, proposed);
                     }
                 }
             }
@@ -459,8 +461,8 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
         var labelBlock = new TextBlock
         {
             Text = label,
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
-            Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
         };
         // Values wrap and are selectable, so long paths stay fully visible and can be copied.
         var valueBlock = new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true };
@@ -476,8 +478,8 @@ public sealed class DialogService : IUserInteraction, ISshKeyboardInteractivePro
         panel.Children.Add(new TextBlock
         {
             Text = label,
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"],
-            Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
         });
         panel.Children.Add(new TextBox
         {

@@ -19,6 +19,7 @@ using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
 using UnderFTP.Data;
 using UnderFTP.Transfer;
+using UnderFTP.App.Helpers;
 
 namespace UnderFTP.App.ViewModels;
 
@@ -353,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Settings, the clock flag and the queue change before the save. If SaveAsync throws, they
         // keep the new values, but no events are raised and nothing is logged.
         Settings = updated;
-        UnderFTP.App.Helpers.Format.Use24HourClock = updated.Use24HourClock;
+        Format.Use24HourClock = updated.Use24HourClock;
         _queue.ApplySettings(updated);
         await _settingsService.SaveAsync(updated);
         // CurrentTheme is already computed from the new Settings when the event fires.

@@ -5,6 +5,7 @@ using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
 using UnderFTP.Transfer;
+using System.Diagnostics;
 
 namespace UnderFTP.App.ViewModels;
 
@@ -423,7 +424,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
         if (command.Length == 0)
         {
             // With no editor set, the shell's file-type association opens the file.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(localPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(localPath) { UseShellExecute = true });
             return;
         }
 
@@ -452,7 +453,7 @@ public sealed partial class SessionViewModel : ObservableObject, IWorkspaceSessi
         arguments = arguments.Contains("{path}", StringComparison.OrdinalIgnoreCase)
             ? arguments.Replace("{path}", quotedPath, StringComparison.OrdinalIgnoreCase)
             : arguments.Length == 0 ? quotedPath : $"{arguments} {quotedPath}";
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable, arguments) { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = false });
     }
 
     private async Task WatchEditAsync(FileEntry entry, EditSnapshot snapshot, CancellationTokenSource cancellation)

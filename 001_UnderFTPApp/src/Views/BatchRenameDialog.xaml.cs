@@ -2,6 +2,7 @@ using Microsoft.UI.Xaml.Controls;
 using UnderFTP.App.Helpers;
 using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
+using Microsoft.UI.Xaml;
 
 namespace UnderFTP.App.Views;
 
@@ -36,7 +37,7 @@ public sealed partial class BatchRenameDialog : ContentDialog
     }
 
     void Option_Changed(object sender, TextChangedEventArgs e) => UpdatePreview();
-    void Option_Changed(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => UpdatePreview();
+    void Option_Changed(object sender, RoutedEventArgs e) => UpdatePreview();
     void Number_Changed(NumberBox sender, NumberBoxValueChangedEventArgs args) => UpdatePreview();
 
     BatchRenameOptions CurrentOptions() => new(

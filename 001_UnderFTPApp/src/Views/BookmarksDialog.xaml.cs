@@ -5,6 +5,7 @@ using UnderFTP.App.Helpers;
 using UnderFTP.App.Services;
 using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
+using Microsoft.UI.Xaml;
 
 namespace UnderFTP.App.Views;
 
@@ -27,15 +28,15 @@ public sealed partial class BookmarksDialog : ContentDialog
     void UpdateEmptyState()
     {
         var empty = _items.Count == 0;
-        EmptyText.Visibility = empty ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        BookmarkList.Visibility = empty ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+        EmptyText.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
+        BookmarkList.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    async void Remove_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    async void Remove_Click(object sender, RoutedEventArgs e)
     {
         // The Remove button's Tag carries the bookmark Id; any other sender or tag type is
         // ignored.
-        if (sender is not Microsoft.UI.Xaml.FrameworkElement { Tag: Guid id }) return;
+        if (sender is not FrameworkElement { Tag: Guid id }) return;
         var bookmark = _items.FirstOrDefault(item => item.Id == id);
         // The item may already be gone after an earlier click finished; nothing to delete then.
         if (bookmark is null) return;

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using UnderFTP.App.ViewModels;
 using UnderFTP.Core.Models;
+using Microsoft.UI.Xaml.Media;
 
 namespace UnderFTP.App.Views;
 
@@ -12,7 +13,7 @@ public sealed partial class DualPaneView : UserControl
     /// <summary>
     /// Holds the divider's themed brush so the hover highlight can be undone on pointer exit.
     /// </summary>
-    private Microsoft.UI.Xaml.Media.Brush? _dividerBrush;
+    private Brush? _dividerBrush;
 
     public DualPaneView(SessionViewModel viewModel)
     {
@@ -37,7 +38,7 @@ public sealed partial class DualPaneView : UserControl
         _dividerBrush ??= PaneDivider.Background;
 
         PaneDivider.Width = 3;
-        PaneDivider.Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.DodgerBlue);
+        PaneDivider.Background = new SolidColorBrush(Colors.DodgerBlue);
         PaneDivider.Opacity = 0.55;
     }
 

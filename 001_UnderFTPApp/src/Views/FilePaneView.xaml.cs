@@ -518,7 +518,7 @@ public sealed partial class FilePaneView : UserControl
         menu.ShowAt(BookmarksButton);
     }
 
-    private async System.Threading.Tasks.Task AddBookmarkAsync()
+    private async Task AddBookmarkAsync()
     {
         if (_viewModel is null || App.Services?.Bookmarks is not { } store)
             return;
@@ -557,7 +557,7 @@ public sealed partial class FilePaneView : UserControl
         }
     }
 
-    private async System.Threading.Tasks.Task ManageBookmarksAsync()
+    private async Task ManageBookmarksAsync()
     {
         if (App.Services?.Bookmarks is not { } store)
             return;
@@ -620,7 +620,7 @@ public sealed partial class FilePaneView : UserControl
         }
     }
 
-    private async System.Threading.Tasks.Task ShowPropertiesAsync()
+    private async Task ShowPropertiesAsync()
     {
         if (!_isRemote || _session is null)
             return;
@@ -633,7 +633,7 @@ public sealed partial class FilePaneView : UserControl
     }
 
     /// <summary>Sets folder and file modes through the whole tree of the selected remote folder.</summary>
-    private async System.Threading.Tasks.Task ShowRecursivePermissionsAsync()
+    private async Task ShowRecursivePermissionsAsync()
     {
         var entry = SelectedEntries().FirstOrDefault();
         if (_session?.Remote.FileSystem is not { } fileSystem || entry is null || !entry.IsDirectory)
@@ -706,7 +706,7 @@ public sealed partial class FilePaneView : UserControl
     }
 
     private static bool IsControlDown()
-        => Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control)
+        => InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control)
             .HasFlag(CoreVirtualKeyStates.Down);
 
     private void SetRemoteClipboard(bool cut)

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using UnderFTP.App.ViewModels;
+using Microsoft.UI;
 
 namespace UnderFTP.App.Views;
 
@@ -55,7 +56,7 @@ public sealed partial class HomeView : UserControl
         // and exit can restore it.
         _dividerBrush ??= PaneDivider.Background;
         PaneDivider.Width = 3;
-        PaneDivider.Background = new SolidColorBrush(Microsoft.UI.Colors.DodgerBlue);
+        PaneDivider.Background = new SolidColorBrush(Colors.DodgerBlue);
         PaneDivider.Opacity = 0.55;
     }
 

@@ -15,6 +15,7 @@ using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+using Windows.System;
 
 namespace UnderFTP.App.Views;
 
@@ -103,7 +104,7 @@ public sealed partial class RemoteBrowserView : UserControl
 
     private async void PathBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key != Windows.System.VirtualKey.Enter) return;
+        if (e.Key != VirtualKey.Enter) return;
         // Enter is marked handled before the await so the key does not also reach other handlers
         // while navigation runs.
         e.Handled = true;
@@ -139,19 +140,19 @@ public sealed partial class RemoteBrowserView : UserControl
     {
         switch (e.Key)
         {
-            case Windows.System.VirtualKey.Delete:
+            case VirtualKey.Delete:
                 e.Handled = true;
                 await DeleteSelectedAsync();
                 break;
-            case Windows.System.VirtualKey.F2:
+            case VirtualKey.F2:
                 e.Handled = true;
                 await RenameSelectedAsync();
                 break;
-            case Windows.System.VirtualKey.F5:
+            case VirtualKey.F5:
                 e.Handled = true;
                 await Pane.RefreshAsync();
                 break;
-            case Windows.System.VirtualKey.Enter:
+            case VirtualKey.Enter:
                 e.Handled = true;
                 await OpenSelectedAsync();
                 break;

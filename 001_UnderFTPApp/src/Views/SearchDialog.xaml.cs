@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnderFTP.App.Helpers;
 using UnderFTP.Core.Services;
+using Windows.System;
 
 namespace UnderFTP.App.Views;
 
@@ -226,7 +227,7 @@ public sealed partial class SearchDialog : ContentDialog
     /// </summary>
     private async void PatternBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key != Windows.System.VirtualKey.Enter)
+        if (e.Key != VirtualKey.Enter)
         {
             return;
         }

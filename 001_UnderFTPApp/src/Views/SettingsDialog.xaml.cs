@@ -15,6 +15,7 @@ using UnderFTP.Core.Abstractions;
 using UnderFTP.Core.Models;
 using UnderFTP.Core.Services;
 using UnderFTP.Data;
+using Windows.System;
 
 namespace UnderFTP.App.Views;
 
@@ -267,5 +268,5 @@ public sealed partial class SettingsDialog : ContentDialog
     /// Opens the fixed download page with the system's default handler for the URI.
     /// </summary>
     private async void OpenUpdateLink_Click(object sender, RoutedEventArgs e)
-        => await Windows.System.Launcher.LaunchUriAsync(new Uri("https://downloads.example/underftp/"));
+        => await Launcher.LaunchUriAsync(new Uri("https://downloads.example/underftp/"));
 }

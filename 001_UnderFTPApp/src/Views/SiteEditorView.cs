@@ -12,6 +12,9 @@ using System.Linq;
 using Microsoft.UI.Xaml.Controls;
 using UnderFTP.Core.Models;
 using UnderFTP.App.Helpers;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using UnderFTP.Core.Services;
 
 namespace UnderFTP.App.Views;
 
@@ -72,8 +75,8 @@ public sealed partial class SiteEditorView : UserControl
         // it meets.
         var groupList = groups
             .Where(g => !string.IsNullOrWhiteSpace(g))
-            .Distinct(System.StringComparer.CurrentCultureIgnoreCase)
-            .OrderBy(g => g, System.StringComparer.CurrentCultureIgnoreCase)
+            .Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(g => g, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         if (groupList.Count == 0)
         {
@@ -101,10 +104,10 @@ public sealed partial class SiteEditorView : UserControl
         PassphraseBox.Password = string.Empty;
         PasswordBoxControl.Password = string.Empty;
         PasswordVisibleBox.Text = string.Empty;
-        PasswordVisibleBox.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-        PasswordBoxControl.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+        PasswordVisibleBox.Visibility = Visibility.Collapsed;
+        PasswordBoxControl.Visibility = Visibility.Visible;
         PasswordRevealGlyph.Glyph = "\uE7B3";
-        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(PasswordRevealButton, "Show password");
+        AutomationProperties.SetName(PasswordRevealButton, "Show password");
         ToolTipService.SetToolTip(PasswordRevealButton, "Show password");
 
         LocalStartPathBox.Text = _editing.LocalStartPath;
@@ -144,7 +147,7 @@ public sealed partial class SiteEditorView : UserControl
         UpdateConditionalVisibility();
         ErrorBar.IsOpen = false;
         TestBar.IsOpen = false;
-        HostErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+        HostErrorText.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>
@@ -156,7 +159,7 @@ public sealed partial class SiteEditorView : UserControl
     public bool TryBuildResult(out string? error)
     {
         error = null;
-        HostErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+        HostErrorText.Visibility = Visibility.Collapsed;
         var protocol = SelectedProtocol();
         var auth = SelectedAuth();
         var candidate = _editing.Clone();
@@ -166,7 +169,7 @@ public sealed partial class SiteEditorView : UserControl
         candidate.Host = HostBox.Text.Trim();
         // A cleared NumberBox reports NaN, so an empty port falls back to the selected protocol's
         // default. Other values are rounded to the nearest integer.
-        candidate.Port = double.IsNaN(PortBox.Value) ? protocol.DefaultPort() : (int)System.Math.Round(PortBox.Value);
+        candidate.Port = double.IsNaN(PortBox.Value) ? protocol.DefaultPort() : (int)Math.Round(PortBox.Value);
         candidate.Username = UserBox.Text.Trim();
         // Only SSH protocols offer a login-method choice. Every other protocol is saved as
         // password login, whatever the hidden auth box still holds.
@@ -194,7 +197,7 @@ public sealed partial class SiteEditorView : UserControl
         candidate.IsPinned = PinnedToggle.IsOn;
         candidate.ProxyKind = SelectedProxyKind();
         candidate.ProxyHost = ProxyHostBox.Text.Trim();
-        candidate.ProxyPort = double.IsNaN(ProxyPortBox.Value) ? 1080 : (int)System.Math.Round(ProxyPortBox.Value);
+        candidate.ProxyPort = double.IsNaN(ProxyPortBox.Value) ? 1080 : (int)Math.Round(ProxyPortBox.Value);
         candidate.ProxyUsername = ProxyUsernameBox.Text.Trim();
         // The client certificate only applies to FTPS and FTPES. Other protocols save an empty
         // path even if the box still has text. The certificate password is still read below from
@@ -208,14 +211,14 @@ public sealed partial class SiteEditorView : UserControl
         if (string.IsNullOrWhiteSpace(candidate.Host))
         {
             HostErrorText.Text = "Enter a server host name or IP address.";
-            HostErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            HostBox.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
+            HostErrorText.Visibility = Visibility.Visible;
+            HostBox.Focus(FocusState.Programmatic);
             error = HostErrorText.Text;
             ErrorBar.IsOpen = false;
             return false;
         }
 
-        IReadOnlyList<string> issues = UnderFTP.Core.Services.SiteValidator.Validate(candidate);
+        IReadOnlyList<string> issues = SiteValidator.Validate(candidate);
         if (issues.Count > 0)
         {
             error = issues[0];
@@ -227,7 +230,7 @@ public sealed partial class SiteEditorView : UserControl
 
         // The password is read from whichever box is visible. The hidden one only gets a copy when
         // the reveal button is toggled, so it may be out of date.
-        var password = PasswordVisibleBox.Visibility == Microsoft.UI.Xaml.Visibility.Visible
+        var password = PasswordVisibleBox.Visibility == Visibility.Visible
             ? PasswordVisibleBox.Text
             : PasswordBoxControl.Password;
         var passphrase = PassphraseBox.Password;
@@ -277,7 +280,7 @@ public sealed partial class SiteEditorView : UserControl
     private AuthenticationMethod SelectedAuth()
     {
         // A null or unrecognised tag makes Enum.TryParse fail, which falls back to password login.
-        return System.Enum.TryParse((AuthBox.SelectedItem as ComboBoxItem)?.Tag as string, out AuthenticationMethod method)
+        return Enum.TryParse((AuthBox.SelectedItem as ComboBoxItem)?.Tag as string, out AuthenticationMethod method)
             ? method
             : AuthenticationMethod.Password;
     }
@@ -320,7 +323,7 @@ public sealed partial class SiteEditorView : UserControl
     }
 
     private ProxyKind SelectedProxyKind()
-        => System.Enum.TryParse((ProxyKindBox.SelectedItem as ComboBoxItem)?.Tag as string, out ProxyKind kind)
+        => Enum.TryParse((ProxyKindBox.SelectedItem as ComboBoxItem)?.Tag as string, out ProxyKind kind)
             ? kind : ProxyKind.None;
 
     /// <summary>
@@ -363,7 +366,7 @@ public sealed partial class SiteEditorView : UserControl
     }
 
     private ConflictPolicy SelectedConflict()
-        => System.Enum.TryParse((ConflictPolicyBox.SelectedItem as ComboBoxItem)?.Tag as string, out ConflictPolicy policy)
+        => Enum.TryParse((ConflictPolicyBox.SelectedItem as ComboBoxItem)?.Tag as string, out ConflictPolicy policy)
             ? policy
             : ConflictPolicy.Ask;
 
@@ -371,8 +374,8 @@ public sealed partial class SiteEditorView : UserControl
     /// Reads an optional override NumberBox. Blank (NaN) gives 0, and other values use Math.Round's
     /// default to-even rounding, so 2.5 gives 2 and 3.5 gives 4.
     /// </summary>
-    private static int Number(Microsoft.UI.Xaml.Controls.NumberBox box)
-        => double.IsNaN(box.Value) ? 0 : (int)System.Math.Round(box.Value);
+    private static int Number(NumberBox box)
+        => double.IsNaN(box.Value) ? 0 : (int)Math.Round(box.Value);
 
     /// <summary>
     /// Replaces the port only when it is blank, zero or equal to the previous protocol's default. A
@@ -423,8 +426,8 @@ public sealed partial class SiteEditorView : UserControl
     private void ProxyKindBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         => UpdateConditionalVisibility();
 
-    private void HostBox_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
-        => HostErrorText.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+    private void HostBox_TextChanged(object sender, TextChangedEventArgs e)
+        => HostErrorText.Visibility = Visibility.Collapsed;
 
     /// <summary>
     /// Shows or hides panels for the current protocol, login method and proxy. The early return
@@ -447,17 +450,17 @@ public sealed partial class SiteEditorView : UserControl
         // Keyboard-interactive and agent logins may still use a typed password. For these methods
         // the hint below replaces the new-site or existing-site wording.
         var passwordMaybe = ssh && auth is AuthenticationMethod.KeyboardInteractive or AuthenticationMethod.Agent;
-        FtpsModePanel.Visibility = ftps ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        FtpsModePanel.Visibility = ftps ? Visibility.Visible : Visibility.Collapsed;
         ScpNote.IsOpen = scp;
         KeyboardInteractiveNote.IsOpen = ssh && auth == AuthenticationMethod.KeyboardInteractive;
         AgentNote.IsOpen = ssh && auth == AuthenticationMethod.Agent;
-        AuthPanel.Visibility = ssh ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        AuthPanel.Visibility = ssh ? Visibility.Visible : Visibility.Collapsed;
         // The password panel is hidden only for SSH private-key login. Non-SSH protocols always
         // show it.
-        PasswordPanel.Visibility = privateKey ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-        KeyPanel.Visibility = privateKey ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        ValidateCertificateToggle.Visibility = ftps ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        ClientCertificatePanel.Visibility = ftps ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        PasswordPanel.Visibility = privateKey ? Visibility.Collapsed : Visibility.Visible;
+        KeyPanel.Visibility = privateKey ? Visibility.Visible : Visibility.Collapsed;
+        ValidateCertificateToggle.Visibility = ftps ? Visibility.Visible : Visibility.Collapsed;
+        ClientCertificatePanel.Visibility = ftps ? Visibility.Visible : Visibility.Collapsed;
         // Passive mode is an FTP setting, so it is disabled rather than hidden for SSH protocols
         // and keeps its stored value.
         PassiveToggle.IsEnabled = !ssh;
@@ -465,7 +468,7 @@ public sealed partial class SiteEditorView : UserControl
         // Host and login fields are shown only for HTTP CONNECT and FTP-site proxies. No proxy or
         // SOCKS5 keeps the panel collapsed.
         ProxyPanel.Visibility = proxy is ProxyKind.HttpConnect or ProxyKind.FtpSite
-            ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+            ? Visibility.Visible : Visibility.Collapsed;
 
         if (passwordMaybe)
         {
@@ -484,25 +487,25 @@ public sealed partial class SiteEditorView : UserControl
     /// box becomes visible, and the button's accessible name and tooltip are updated to describe
     /// the next action.
     /// </summary>
-    private void PasswordReveal_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void PasswordReveal_Click(object sender, RoutedEventArgs e)
     {
-        if (PasswordVisibleBox.Visibility != Microsoft.UI.Xaml.Visibility.Visible)
+        if (PasswordVisibleBox.Visibility != Visibility.Visible)
         {
             PasswordVisibleBox.Text = PasswordBoxControl.Password;
-            PasswordVisibleBox.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            PasswordBoxControl.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            PasswordVisibleBox.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
+            PasswordVisibleBox.Visibility = Visibility.Visible;
+            PasswordBoxControl.Visibility = Visibility.Collapsed;
+            PasswordVisibleBox.Focus(FocusState.Programmatic);
             PasswordVisibleBox.SelectAll();
-            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(PasswordRevealButton, "Hide password");
+            AutomationProperties.SetName(PasswordRevealButton, "Hide password");
             ToolTipService.SetToolTip(PasswordRevealButton, "Hide password");
         }
         else
         {
             PasswordBoxControl.Password = PasswordVisibleBox.Text;
-            PasswordBoxControl.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            PasswordVisibleBox.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            PasswordBoxControl.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
-            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(PasswordRevealButton, "Show password");
+            PasswordBoxControl.Visibility = Visibility.Visible;
+            PasswordVisibleBox.Visibility = Visibility.Collapsed;
+            PasswordBoxControl.Focus(FocusState.Programmatic);
+            AutomationProperties.SetName(PasswordRevealButton, "Show password");
             ToolTipService.SetToolTip(PasswordRevealButton, "Show password");
         }
     }
@@ -513,7 +516,7 @@ public sealed partial class SiteEditorView : UserControl
     /// exception becomes an error bar with the exception's message, and the finally block always
     /// restores the button and progress ring.
     /// </summary>
-    private async void TestConnection_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void TestConnection_Click(object sender, RoutedEventArgs e)
     {
         if (_testing)
         {
@@ -567,7 +570,7 @@ public sealed partial class SiteEditorView : UserControl
         _testing = true;
         TestConnectionButton.IsEnabled = false;
         TestProgress.IsActive = true;
-        TestProgress.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+        TestProgress.Visibility = Visibility.Visible;
         TestBar.IsOpen = false;
 
         try
@@ -589,15 +592,15 @@ public sealed partial class SiteEditorView : UserControl
                 // The listing result is discarded. Completing the call without an exception is the
                 // proof that login and folder access work.
                 _ = await remote.ListAsync(initialPath);
-                TestBar.Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Success;
+                TestBar.Severity = InfoBarSeverity.Success;
                 TestBar.Title = "Connection successful";
                 TestBar.Message = $"Connected to {candidate.Host}:{candidate.Port} and listed {initialPath}.";
                 TestBar.IsOpen = true;
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            TestBar.Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error;
+            TestBar.Severity = InfoBarSeverity.Error;
             TestBar.Title = "Connection failed";
             TestBar.Message = ex.Message;
             TestBar.IsOpen = true;
@@ -607,14 +610,14 @@ public sealed partial class SiteEditorView : UserControl
             _testing = false;
             TestConnectionButton.IsEnabled = true;
             TestProgress.IsActive = false;
-            TestProgress.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            TestProgress.Visibility = Visibility.Collapsed;
         }
     }
 
     /// <summary>
     /// Cancelling the picker or getting an empty path leaves the current key path unchanged.
     /// </summary>
-    private async void BrowseKey_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void BrowseKey_Click(object sender, RoutedEventArgs e)
     {
         var path = await FilePickers.PickFileAsync(null);
         if (!string.IsNullOrWhiteSpace(path))
@@ -623,7 +626,7 @@ public sealed partial class SiteEditorView : UserControl
         }
     }
 
-    private async void BrowseClientCertificate_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void BrowseClientCertificate_Click(object sender, RoutedEventArgs e)
     {
         var path = await FilePickers.PickFileAsync(null);
         if (!string.IsNullOrWhiteSpace(path))
@@ -636,13 +639,13 @@ public sealed partial class SiteEditorView : UserControl
     /// Clears both the certificate path and its password so no password is saved for a certificate
     /// that is no longer set.
     /// </summary>
-    private void ClearClientCertificate_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void ClearClientCertificate_Click(object sender, RoutedEventArgs e)
     {
         ClientCertificatePathBox.Text = string.Empty;
         ClientCertificatePasswordBox.Password = string.Empty;
     }
 
-    private async void BrowseLocalStart_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void BrowseLocalStart_Click(object sender, RoutedEventArgs e)
     {
         var path = await FilePickers.PickFolderAsync();
         if (!string.IsNullOrWhiteSpace(path))

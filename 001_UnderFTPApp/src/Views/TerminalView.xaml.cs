@@ -2,6 +2,8 @@ using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using UnderFTP.App.ViewModels;
+using Microsoft.UI.Xaml.Input;
+using Windows.System;
 
 namespace UnderFTP.App.Views;
 
@@ -77,26 +79,26 @@ public sealed partial class TerminalView : UserControl
         InputBox.Focus(FocusState.Programmatic);
     }
 
-    private async void InputBox_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private async void InputBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
         switch (e.Key)
         {
-            case Windows.System.VirtualKey.Enter:
+            case VirtualKey.Enter:
                 e.Handled = true;
                 await ViewModel.SendInputAsync();
                 SynchronizeInput();
                 break;
-            case Windows.System.VirtualKey.Up:
+            case VirtualKey.Up:
                 e.Handled = true;
                 ViewModel.HistoryPrevious();
                 SynchronizeInput();
                 break;
-            case Windows.System.VirtualKey.Down:
+            case VirtualKey.Down:
                 e.Handled = true;
                 ViewModel.HistoryNext();
                 SynchronizeInput();
                 break;
-            case Windows.System.VirtualKey.Escape:
+            case VirtualKey.Escape:
                 e.Handled = true;
                 ViewModel.InputText = string.Empty;
                 SynchronizeInput();

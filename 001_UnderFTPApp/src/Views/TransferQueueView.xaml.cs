@@ -4,6 +4,7 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using UnderFTP.App.ViewModels;
+using Microsoft.UI.Xaml.Automation;
 
 namespace UnderFTP.App.Views;
 
@@ -45,7 +46,7 @@ public sealed partial class TransferQueueView : UserControl
         _isCollapsed = collapsed;
         DetailsArea.Visibility = collapsed ? Visibility.Collapsed : Visibility.Visible;
         CollapseGlyph.Glyph = collapsed ? "\uE70E" : "\uE70D";
-        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(CollapseButton, collapsed ? "Expand transfers" : "Collapse transfers");
+        AutomationProperties.SetName(CollapseButton, collapsed ? "Expand transfers" : "Collapse transfers");
         ToolTipService.SetToolTip(CollapseButton, collapsed ? "Expand transfers" : "Collapse transfers");
         // Only user-initiated toggles raise CollapsedChanged; programmatic calls from the host
         // stay silent, which avoids feedback loops.

@@ -1,9 +1,17 @@
 using System;
+using System.Runtime.InteropServices;
+using Microsoft.UI.Xaml;
+using UnderFTP.App.Services;
+using UnderFTP.App.ViewModels;
+using UnderFTP.Core.Abstractions;
+using UnderFTP.Data;
+using UnderFTP.Protocols;
+using UnderFTP.Transfer;
 
 namespace UnderFTP.App
 {
     /// <summary>UnderFTP application.</summary>
-    public partial class App : global::Microsoft.UI.Xaml.Application
+    public partial class App : Application
     {
         /// <summary>
         /// Creates the <see cref="App"/> XAML application and wires global exception logging.
@@ -27,7 +35,7 @@ namespace UnderFTP.App
         /// async void is the only shape this override allows. For that reason every awaited step
         /// sits inside the try, because an escaping exception would have nothing to catch it.
         /// </summary>
-        protected override async void OnLaunched(global::Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+        protected override async void OnLaunched(LaunchActivatedEventArgs args)
         {
             try
             {
@@ -59,7 +67,7 @@ namespace UnderFTP.App
             }
         }
 
-        private void OnUnhandledException(object sender, global::Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
+        private void OnUnhandledException(object sender, Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)
         {
             // The handler only logs and leaves e.Handled unset, so the app still goes down.
             // Logging failures are swallowed so they cannot raise a second exception from inside
@@ -67,7 +75,7 @@ namespace UnderFTP.App
             try { Services?.Logger.Error("Unhandled UI exception", e.Exception); } catch { }
         }
 
-        [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBoxW", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("user32.dll", EntryPoint = "MessageBoxW", CharSet = CharSet.Unicode)]
         private static extern int NativeMessageBox(IntPtr hWnd, string text, string caption, uint type);
     }
 }
@@ -98,11 +106,11 @@ namespace UnderFTP.App
         /// <param name="dialogs">User interaction service.</param>
         /// <param name="main">Main view model.</param>
         private AppServices(
-            UnderFTP.Data.AppPaths paths, UnderFTP.Core.Abstractions.IAppLogger logger, UnderFTP.Data.UnderFtpDatabase database,
-            UnderFTP.Core.Abstractions.ISiteRepository sites, UnderFTP.Core.Abstractions.ITransferStore transfers, UnderFTP.Core.Abstractions.ITrustStore trust,
-            UnderFTP.Core.Abstractions.ICredentialStore vault, UnderFTP.Core.Abstractions.ISettingsService settings,
-            UnderFTP.Core.Abstractions.IBookmarkStore bookmarks, UnderFTP.Core.Abstractions.ISyncProfileStore syncProfiles, UnderFTP.Transfer.TransferQueue queue, UnderFTP.Core.Abstractions.IRemoteFileSystemFactory factory,
-            UnderFTP.App.Services.IUserInteraction dialogs, UnderFTP.App.ViewModels.MainViewModel main)
+            AppPaths paths, IAppLogger logger, UnderFtpDatabase database,
+            ISiteRepository sites, ITransferStore transfers, ITrustStore trust,
+            ICredentialStore vault, ISettingsService settings,
+            IBookmarkStore bookmarks, ISyncProfileStore syncProfiles, TransferQueue queue, IRemoteFileSystemFactory factory,
+            IUserInteraction dialogs, MainViewModel main)
         {
             Paths = paths; Logger = logger; Database = database;
             Sites = sites; TransferStore = transfers; TrustStore = trust;
@@ -111,68 +119,68 @@ namespace UnderFTP.App
         }
 
         /// <summary>Gets the resolved application paths.</summary>
-        public UnderFTP.Data.AppPaths Paths { get; }
+        public AppPaths Paths { get; }
         /// <summary>Gets the application file logger.</summary>
-        public UnderFTP.Core.Abstractions.IAppLogger Logger { get; }
+        public IAppLogger Logger { get; }
         /// <summary>Gets the SQLite database instance.</summary>
-        public UnderFTP.Data.UnderFtpDatabase Database { get; }
+        public UnderFtpDatabase Database { get; }
         /// <summary>Gets the persistent site repository.</summary>
-        public UnderFTP.Core.Abstractions.ISiteRepository Sites { get; }
+        public ISiteRepository Sites { get; }
         /// <summary>Gets the durable transfer store.</summary>
-        public UnderFTP.Core.Abstractions.ITransferStore TransferStore { get; }
+        public ITransferStore TransferStore { get; }
         /// <summary>Gets the trusted-host store.</summary>
-        public UnderFTP.Core.Abstractions.ITrustStore TrustStore { get; }
+        public ITrustStore TrustStore { get; }
         /// <summary>Gets the user-credential vault.</summary>
-        public UnderFTP.Core.Abstractions.ICredentialStore Vault { get; }
+        public ICredentialStore Vault { get; }
         /// <summary>Gets the application settings service.</summary>
-        public UnderFTP.Core.Abstractions.ISettingsService Settings { get; }
+        public ISettingsService Settings { get; }
         /// <summary>Gets the remote folder bookmark store.</summary>
-        public UnderFTP.Core.Abstractions.IBookmarkStore Bookmarks { get; }
+        public IBookmarkStore Bookmarks { get; }
         /// <summary>Gets the synchronization profile store.</summary>
-        public UnderFTP.Core.Abstractions.ISyncProfileStore SyncProfiles { get; }
+        public ISyncProfileStore SyncProfiles { get; }
         /// <summary>Gets the shared transfer queue.</summary>
-        public UnderFTP.Transfer.TransferQueue Queue { get; }
+        public TransferQueue Queue { get; }
         /// <summary>Gets the remote file system factory.</summary>
-        public UnderFTP.Core.Abstractions.IRemoteFileSystemFactory Factory { get; }
+        public IRemoteFileSystemFactory Factory { get; }
         /// <summary>Gets the user interaction service.</summary>
-        public UnderFTP.App.Services.IUserInteraction Dialogs { get; }
+        public IUserInteraction Dialogs { get; }
         /// <summary>Gets the main application view model.</summary>
-        public UnderFTP.App.ViewModels.MainViewModel Main { get; }
+        public MainViewModel Main { get; }
 
         /// <summary>
         /// Creates the service bag, including database initialization and
         /// transfer queue recovery.
         /// </summary>
         /// <returns>The initialized service bag.</returns>
-        public static async System.Threading.Tasks.Task<AppServices> CreateAsync()
+        public static async Task<AppServices> CreateAsync()
         {
-            var paths = new UnderFTP.Data.AppPaths();
-            var logger = new UnderFTP.Data.FileLogger(paths.LogDirectory);
+            var paths = new AppPaths();
+            var logger = new FileLogger(paths.LogDirectory);
             logger.Info("UnderFTP starting.");
 
             // The database is initialized before any Sqlite store is built on top of it.
-            var database = new UnderFTP.Data.UnderFtpDatabase(paths.DatabasePath);
+            var database = new UnderFtpDatabase(paths.DatabasePath);
             await database.InitializeAsync();
 
-            var sites = new UnderFTP.Data.SqliteSiteRepository(database);
-            var transfers = new UnderFTP.Data.SqliteTransferStore(database);
-            var trust = new UnderFTP.Data.SqliteTrustStore(database);
-            var bookmarks = new UnderFTP.Data.SqliteBookmarkStore(database);
-            var syncProfiles = new UnderFTP.Data.SqliteSyncProfileStore(database);
+            var sites = new SqliteSiteRepository(database);
+            var transfers = new SqliteTransferStore(database);
+            var trust = new SqliteTrustStore(database);
+            var bookmarks = new SqliteBookmarkStore(database);
+            var syncProfiles = new SqliteSyncProfileStore(database);
             // Credentials are kept apart from the database, so the vault needs no path.
-            var vault = new UnderFTP.Data.DpapiCredentialStore();
+            var vault = new DpapiCredentialStore();
 
-            var settingsService = new UnderFTP.Data.JsonSettingsService(paths.SettingsPath);
+            var settingsService = new JsonSettingsService(paths.SettingsPath);
             // The same service instance is passed to the factory and the queue as well, so they
             // share it with the loaded settings object.
             var settings = await settingsService.LoadAsync();
 
-            var dialogs = new UnderFTP.App.Services.DialogService();
-            var trustPolicy = new UnderFTP.App.Services.AppHostTrustPolicy(dialogs);
-            var factory = new UnderFTP.Protocols.RemoteFileSystemFactory(vault, trust, trustPolicy, logger, settingsService, dialogs);
+            var dialogs = new DialogService();
+            var trustPolicy = new AppHostTrustPolicy(dialogs);
+            var factory = new RemoteFileSystemFactory(vault, trust, trustPolicy, logger, settingsService, dialogs);
             // transfers fills two parameters of the queue, one for each role that
             // SqliteTransferStore serves.
-            var queue = new UnderFTP.Transfer.TransferQueue(transfers, sites, factory, logger, settingsService, transfers);
+            var queue = new TransferQueue(transfers, sites, factory, logger, settingsService, transfers);
             // The resolver is attached before InitializeAsync runs, so conflicts raised while the
             // queue recovers go through the dialogs.
             queue.ConflictResolver = dialogs.ResolveConflictAsync;
@@ -182,7 +190,7 @@ namespace UnderFTP.App
             queue.ApplySettings(settings);
 
             // factory is passed twice, once for each of two parameters of MainViewModel.
-            var main = new UnderFTP.App.ViewModels.MainViewModel(sites, settingsService, factory, factory, queue, dialogs, vault, logger, paths);
+            var main = new MainViewModel(sites, settingsService, factory, factory, queue, dialogs, vault, logger, paths);
             logger.Info("Data directory: " + paths.DataDirectory);
 
             return new AppServices(paths, logger, database, sites, transfers, trust, vault, settingsService, bookmarks, syncProfiles, queue, factory, dialogs, main);
