@@ -607,7 +607,7 @@ public sealed partial class MainWindow : Window
         {
             var close = host.IndexOf(']');
             if (close <= 0) return false;
-            if (close + 1 < host.Length && host[close + 1] == ':' && int.TryParse(host[(close + 2)..], out var bp)) port = bp;
+            if (close + 1 < host.Length && host[close + 1] == ':' && int.TryParse(host[(close + 2)..], out var bracketedPort)) port = bracketedPort;
             host = host[1..close];
         }
         else
