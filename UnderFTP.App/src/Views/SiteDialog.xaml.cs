@@ -27,7 +27,7 @@ public sealed partial class SiteDialog : ContentDialog
     /// Read after the dialog closes; it comes from the editor, while the out value from validation
     /// is discarded.
     /// </summary>
-    public SiteEditorResult Result => Editor.Result;
+    internal SiteEditorResult Result => Editor.Result;
 
     public bool ConnectAfterSave { get; private set; }
 

@@ -51,7 +51,7 @@ public sealed partial class SiteEditorView : UserControl
     /// <summary>
     /// Set only when TryBuildResult succeeds. A failed attempt leaves the previous value in place.
     /// </summary>
-    public SiteEditorResult? Result { get; private set; }
+    internal SiteEditorResult? Result { get; private set; }
 
     /// <summary>
     /// Fills every control from a clone of site, or from a new FTP profile when site is null.
